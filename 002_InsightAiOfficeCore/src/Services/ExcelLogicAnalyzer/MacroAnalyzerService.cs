@@ -1,0 +1,292 @@
+#nullable disable
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using InsightAiOffice.Core.Models.ExcelAnalysis;
+
+namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
+{
+    public partial class MacroAnalyzerService
+    {
+        /// <summary>
+        /// Returns an empty result for workbooks without macros; HasMacros stays false only in that
+        /// case, even if the VBA project later proves unreadable.
+        /// </summary>
+        public MacroAnalysisResult Analyze(Syncfusion.XlsIO.IWorkbook workbook)
+        {
+            var result = new MacroAnalysisResult();
+            if (!workbook.HasMacros)
+                return result;
+
+            result.HasMacros = true;
+
+            try
+            {
+                var vbaProject = workbook.VbaProject;
+                if (vbaProject == null)
+                    return result;
+
+                for (int i = 0; i < vbaProject.Modules.Count; i++)
+                {
+                    var module = vbaProject.Modules[i];
+                    var macroModule = AnalyzeModule(module);
+                    result.Modules.Add(macroModule);
+                    result.TotalProcedureCount += macroModule.Procedures.Count;
+                    result.TotalLineCount += macroModule.LineCount;
+                }
+
+                // Collect all external dependencies
+                result.ExternalDependencies = result.Modules
+                    .SelectMany(m => m.References)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                    .ToList();
+
+                // Overall risk = max risk across all procedures
+                result.OverallRisk = result.Modules
+                    .SelectMany(m => m.Procedures)
+                    .Select(p => p.SecurityRisk)
+                    .DefaultIfEmpty(RiskLevel.None)
+                    .Max();
+            }
+            catch
+            {
+                // Macro analysis is best-effort
+            }
+
+            return result;
+        }
+
+        private MacroModule AnalyzeModule(Syncfusion.Office.IVbaModule module)
+        {
+            var code = module.Code ?? "";
+            // Splitting on '\n' alone leaves '\r' at the end of each line; an empty module still
+            // counts as one line.
+            var lines = code.Split('\n');
+            var macroModule = new MacroModule
+            {
+                ModuleName = module.Name,
+                Type = ClassifyModuleType(module),
+                RawCode = code,
+                LineCount = lines.Length,
+                References = ExtractReferences(code),
+                Procedures = ExtractProcedures(code, module.Name)
+            };
+            return macroModule;
+        }
+
+        private MacroModuleType ClassifyModuleType(Syncfusion.Office.IVbaModule module)
+        {
+            var name = module.Name ?? "";
+            if (name.Equals("ThisWorkbook", StringComparison.OrdinalIgnoreCase))
+                return MacroModuleType.ThisWorkbook;
+            // Checked before the form and class rules, so any name starting with "Sheet" counts as
+            // a sheet module.
+            if (name.StartsWith("Sheet", StringComparison.OrdinalIgnoreCase))
+                return MacroModuleType.Sheet;
+            // Only "Form" is matched case-sensitively here; the prefix checks ignore case.
+            if (name.StartsWith("frm", StringComparison.OrdinalIgnoreCase) || name.Contains("Form"))
+                return MacroModuleType.UserForm;
+            if (name.StartsWith("cls", StringComparison.OrdinalIgnoreCase))
+                return MacroModuleType.Class;
+            return MacroModuleType.Standard;
+        }
+
+        private List<MacroProcedure> ExtractProcedures(string code, string moduleName)
+        {
+            var procedures = new List<MacroProcedure>();
+            var subPattern = ProcedureRegex();
+            var matches = subPattern.Matches(code);
+
+            foreach (Match match in matches)
+            {
+                var declType = match.Groups["type"].Value;
+                var name = match.Groups["name"].Value;
+
+                // Get the procedure body
+                var body = ExtractProcedureBody(code, match.Index);
+
+                var proc = new MacroProcedure
+                {
+                    Name = name,
+                    Type = declType.Equals("Function", StringComparison.OrdinalIgnoreCase)
+                        ? ProcedureType.Function
+                        : declType.StartsWith("Property", StringComparison.OrdinalIgnoreCase)
+                            ? ProcedureType.Property
+                            : ProcedureType.Sub,
+                    RawCode = body,
+                    LineCount = body.Split('\n').Length
+                };
+
+                // Detect trigger type
+                proc.Trigger = DetectTrigger(name, moduleName);
+
+                // Extract called procedures
+                proc.CalledProcedures = ExtractCalledProcedures(body, name);
+
+                // Extract cell access
+                ExtractCellAccess(body, proc);
+
+                // Extract external calls
+                proc.ExternalCalls = ExtractExternalCalls(body);
+
+                // Assess security risk
+                proc.SecurityRisk = AssessRisk(body);
+
+                procedures.Add(proc);
+            }
+
+            return procedures;
+        }
+
+        /// <summary>
+        /// The body runs from the declaration to the nearest of any End Sub/Function/Property after
+        /// it, so a Sub whose body contains no terminator can still end at a later procedure's End
+        /// line. With no terminator at all, the body runs to the end of the module.
+        /// </summary>
+        private string ExtractProcedureBody(string code, int startIndex)
+        {
+            // Find matching End Sub/End Function
+            var endPatterns = new[] { "\nEnd Sub", "\nEnd Function", "\nEnd Property" };
+            int endIndex = code.Length;
+            foreach (var pattern in endPatterns)
+            {
+                var idx = code.IndexOf(pattern, startIndex, StringComparison.OrdinalIgnoreCase);
+                if (idx >= 0 && idx < endIndex)
+                    endIndex = idx + pattern.Length;
+            }
+            return code.Substring(startIndex, endIndex - startIndex);
+        }
+
+        private string DetectTrigger(string procName, string moduleName)
+        {
+            // Auto-execution patterns
+            if (procName.Equals("Auto_Open", StringComparison.OrdinalIgnoreCase) ||
+                procName.Equals("Workbook_Open", StringComparison.OrdinalIgnoreCase))
+                return "Auto_Open";
+
+            // Event handler patterns
+            if (procName.Contains("_Click", StringComparison.OrdinalIgnoreCase))
+                return $"{procName} (Button Click)";
+            if (procName.Contains("_Change", StringComparison.OrdinalIgnoreCase))
+                return $"{procName} (Change Event)";
+            if (procName.Contains("_BeforeSave", StringComparison.OrdinalIgnoreCase))
+                return $"{procName} (Before Save)";
+            if (procName.Contains("_BeforeClose", StringComparison.OrdinalIgnoreCase))
+                return $"{procName} (Before Close)";
+            // The name checks above take precedence, so a sheet's Worksheet_Change is labelled as
+            // a Change Event.
+            if (moduleName.StartsWith("Sheet", StringComparison.OrdinalIgnoreCase) &&
+                procName.StartsWith("Worksheet_", StringComparison.OrdinalIgnoreCase))
+                return $"{procName} (Worksheet Event)";
+
+            return "";
+        }
+
+        private List<string> ExtractCalledProcedures(string body, string selfName)
+        {
+            var called = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var callMatches = CallRegex().Matches(body);
+            foreach (Match m in callMatches)
+            {
+                // Group 1 is set only for the "Call X" form; for bare-word matches it is empty,
+                // and those empty names are added as well.
+                var name = m.Groups[1].Value;
+                if (!name.Equals(selfName, StringComparison.OrdinalIgnoreCase))
+                    called.Add(name);
+            }
+            return called.ToList();
+        }
+
+        private void ExtractCellAccess(string body, MacroProcedure proc)
+        {
+            // Read patterns
+            var readMatches = RangeAccessRegex().Matches(body);
+            foreach (Match m in readMatches)
+            {
+                // Only group 1 is read, so Cells(r, c) and [A1] matches add an empty string to the
+                // read or write list.
+                var cellRef = m.Groups[1].Value;
+
+                // Determine if it's a write (assignment target) or read
+                // Simple heuristic: if the reference is followed by =, it's a write
+                var lineStart = m.Index;
+                // Despite its name, this holds all text after the match to the end of the body,
+                // not just the rest of the line, so only what directly follows the reference
+                // decides write or read.
+                var prefix = body.Substring(lineStart + m.Length);
+                if (prefix.TrimStart().StartsWith("=") && !prefix.TrimStart().StartsWith("=="))
+                    proc.CellsWritten.Add(cellRef);
+                else
+                    proc.CellsRead.Add(cellRef);
+            }
+        }
+
+        private List<string> ExtractExternalCalls(string body)
+        {
+            var calls = new List<string>();
+            if (body.Contains("Shell", StringComparison.OrdinalIgnoreCase)) calls.Add("Shell");
+            if (body.Contains("CreateObject", StringComparison.OrdinalIgnoreCase)) calls.Add("CreateObject");
+            if (body.Contains("FileSystemObject", StringComparison.OrdinalIgnoreCase)) calls.Add("FileSystem");
+            if (body.Contains("ADODB", StringComparison.OrdinalIgnoreCase)) calls.Add("Database");
+            if (body.Contains("XMLHTTP", StringComparison.OrdinalIgnoreCase) ||
+                body.Contains("WinHttp", StringComparison.OrdinalIgnoreCase)) calls.Add("HTTP");
+            if (body.Contains("Environ", StringComparison.OrdinalIgnoreCase)) calls.Add("Environment");
+            return calls.Distinct().ToList();
+        }
+
+        /// <summary>
+        /// Entries are regex patterns matched anywhere in the body, not whole words, so "Open.*For
+        /// Output" spans text, and a name such as "Skill" matches "Kill".
+        /// </summary>
+        private static readonly string[] HighRiskKeywords = { "Shell", "CreateObject", "WScript", "Kill", "Open.*For Output", "SendKeys", "PowerShell", "cmd.exe" };
+        private static readonly string[] MediumRiskKeywords = { "FileSystemObject", "ADODB", "XMLHTTP", "WinHttp", "Environ", "Registry", "API" };
+        private static readonly string[] LowRiskKeywords = { "MsgBox", "InputBox", "UserForm", "DoEvents" };
+
+        private RiskLevel AssessRisk(string body)
+        {
+            // Tiers are checked from high to low, so the first tier with any hit decides the
+            // level.
+            if (HighRiskKeywords.Any(k => Regex.IsMatch(body, k, RegexOptions.IgnoreCase)))
+                return RiskLevel.High;
+            if (MediumRiskKeywords.Any(k => Regex.IsMatch(body, k, RegexOptions.IgnoreCase)))
+                return RiskLevel.Medium;
+            if (LowRiskKeywords.Any(k => Regex.IsMatch(body, k, RegexOptions.IgnoreCase)))
+                return RiskLevel.Low;
+            return RiskLevel.None;
+        }
+
+        private List<string> ExtractReferences(string code)
+        {
+            var refs = new List<string>();
+            // Simple reference detection from code
+            if (code.Contains("CreateObject", StringComparison.OrdinalIgnoreCase))
+            {
+                // Only quoted literal ProgIDs are captured; names built from variables are not
+                // listed.
+                foreach (Match m in CreateObjectRegex().Matches(code))
+                    refs.Add(m.Groups[1].Value);
+            }
+            return refs.Distinct().ToList();
+        }
+
+        /// <summary>
+        /// Multiline lets ^ match every line start; a declaration must begin at column zero and
+        /// have a parenthesis after its name.
+        /// </summary>
+        [GeneratedRegex(@"^(Public\s+|Private\s+)?(Static\s+)?(?<type>Sub|Function|Property\s+\w+)\s+(?<name>\w+)\s*\(", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+        private static partial Regex ProcedureRegex();
+
+        /// <summary>
+        /// The second alternative captures into group 2, which is never read.
+        /// </summary>
+        [GeneratedRegex(@"\bCall\s+(\w+)|(?<!\w)(\w+)\s*(?=\s+[^=]|\s*$)", RegexOptions.IgnoreCase)]
+        private static partial Regex CallRegex();
+
+        [GeneratedRegex(@"Range\(\s*""([^""]+)""\s*\)|Cells\(\s*(\d+)\s*,\s*(\d+)\s*\)|\[([A-Z]+\d+)\]", RegexOptions.IgnoreCase)]
+        private static partial Regex RangeAccessRegex();
+
+        [GeneratedRegex(@"CreateObject\(\s*""([^""]+)""\s*\)", RegexOptions.IgnoreCase)]
+        private static partial Regex CreateObjectRegex();
+    }
+}

@@ -1,0 +1,103 @@
+using System.IO;
+using Syncfusion.XlsIO;
+
+namespace InsightAiOffice.Core.Services;
+
+/// <summary>
+/// Files Excel tạo bởi NPOI/COM có thể chứa drawing rỗng (không có anchor)
+/// khiến Syncfusion crash khi load với "Не установлено значение ссылки на объект".
+/// Normalizer mở file bằng Syncfusion, save lại → Syncfusion tự tạo lại package sạch.
+/// </summary>
+public static class ExcelNormalizer
+{
+    /// <summary>
+    /// Trả về path của file normalized. Caller chịu trách nhiệm delete sau khi dùng xong.
+    /// </summary>
+    public static string Normalize(string filePath)
+    {
+        var tempPath = Path.Combine(Path.GetTempPath(), $"insight_{Path.GetFileNameWithoutExtension(filePath)}_{DateTime.Now:HHmmss}.xlsx");
+        using (var engine = new ExcelEngine())
+        {
+            var app = engine.Excel;
+            app.DefaultVersion = ExcelVersion.Xlsx;
+            using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var wb = app.Workbooks.Open(fs);
+            using var outFs = File.Create(tempPath);
+            wb.SaveAs(outFs);
+            wb.Close();
+        }
+
+        // Post-fix: Syncfusion SaveAs đôi khi vẫn inherit drawing rỗng từ input
+        // → escape lại bằng manual repair.
+        RemoveEmptyDrawings(tempPath);
+        return tempPath;
+    }
+
+    /// <summary>
+    /// Mở xlsx package, xóa <c>xl/drawings/drawing*.xml</c> nào không có
+    /// twoCellAnchor/oneCellAnchor + xóa relationship reference tới chúng.
+    /// </summary>
+    private static void RemoveEmptyDrawings(string xlsxPath)
+    {
+        var entries = new Dictionary<string, byte[]>();
+        using (var inFs = File.OpenRead(xlsxPath))
+        using (var inZip = new System.IO.Compression.ZipArchive(inFs, System.IO.Compression.ZipArchiveMode.Read))
+        {
+            foreach (var e in inZip.Entries)
+            {
+                using var ms = new MemoryStream();
+                using var s = e.Open();
+                s.CopyTo(ms);
+                entries[e.FullName] = ms.ToArray();
+            }
+        }
+
+        var hasEmptyDrawing = false;
+        foreach (var kv in new List<string>(entries.Keys))
+        {
+            if (kv.StartsWith("xl/drawings/drawing") && kv.EndsWith(".xml"))
+            {
+                var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
+                if (!content.Contains("<xdr:twoCellAnchor") && !content.Contains("<xdr:oneCellAnchor"))
+                {
+                    entries.Remove(kv);
+                    hasEmptyDrawing = true;
+                }
+            }
+        }
+
+        if (!hasEmptyDrawing) return; // No fix needed
+
+        // Remove drawing references from sheets + rels
+        foreach (var kv in new List<string>(entries.Keys))
+        {
+            if (kv.StartsWith("xl/worksheets/sheet") && kv.EndsWith(".xml"))
+            {
+                var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
+                var modified = System.Text.RegularExpressions.Regex.Replace(content, "<drawing\\s+r:id=\"[^\"]*\"\\s*/>", "");
+                if (modified != content) entries[kv] = System.Text.Encoding.UTF8.GetBytes(modified);
+            }
+        }
+        foreach (var kv in new List<string>(entries.Keys))
+        {
+            if (kv.StartsWith("xl/worksheets/_rels/") && kv.EndsWith(".rels"))
+            {
+                var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
+                var modified = System.Text.RegularExpressions.Regex.Replace(
+                    content, "<Relationship[^>]*Target=\"[^\"]*drawing\\d+\\.xml\"[^>]*/?>", "");
+                if (modified != content) entries[kv] = System.Text.Encoding.UTF8.GetBytes(modified);
+            }
+        }
+
+        // Rewrite ZIP
+        File.Delete(xlsxPath);
+        using var outFs = File.Create(xlsxPath);
+        using var outZip = new System.IO.Compression.ZipArchive(outFs, System.IO.Compression.ZipArchiveMode.Create);
+        foreach (var (path, content) in entries)
+        {
+            var entry = outZip.CreateEntry(path, System.IO.Compression.CompressionLevel.Fastest);
+            using var es = entry.Open();
+            es.Write(content, 0, content.Length);
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace InsightAiOffice.Core.Services;
+
+public record PromptEntry(string Id, string Title, string Content, string Category, DateTime CreatedAt);
