@@ -10,11 +10,3 @@ public enum RiskLevel
     Medium,
     High
 }
-
-public enum MigrationComplexity
-{
-    Low,
-    Medium,
-    High,
-    VeryHigh
-}

@@ -185,7 +185,7 @@ public class AiInterpreterService
         sb.AppendLine("## 数式カタログ（複雑度 Medium 以上）");
         // Only formulas of Medium complexity or above are listed, capped at the first 30 in
         // catalog order, which keeps the prompt bounded on large workbooks.
-        foreach (var f in report.FormulaCatalog.Entries.Where(e => e.Complexity >= Models.ExcelAnalysis.FormulaComplexity.Medium).Take(30))
+        foreach (var f in report.FormulaCatalog.Entries.Where(e => e.Complexity >= Models.ExcelAnalysis.ComplexityLevel.Medium).Take(30))
         {
             sb.AppendLine($"- {f.Location}: {f.RawFormula} [{f.Category}] (×{f.PatternCount})");
         }
@@ -296,6 +296,8 @@ public class AiInterpreterService
     private static readonly JsonSerializerOptions JsonOpts = new()
     {
         PropertyNameCaseInsensitive = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        // The prompts ask for enum values as names ("Lookup", "High"), so they are read as strings.
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
     };
 }
