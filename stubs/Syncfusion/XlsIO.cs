@@ -144,7 +144,7 @@ internal sealed class ExcelApplication : IApplication, IWorkbooks
 
         // The format is told from the content: a zip package, an OLE compound file (.xls), else CSV.
         if (bytes.Length > 1 && bytes[0] == (byte)'P' && bytes[1] == (byte)'K')
-            return new Workbook(new XLWorkbook(ms), ReadVbaProject(bytes));
+            return new Workbook(new XLWorkbook(new MemoryStream(bytes)), ReadVbaProject(bytes)); // ClosedXML reads it again on save
         var isXls = bytes.Length > 3 && bytes[0] == 0xD0 && bytes[1] == 0xCF && bytes[2] == 0x11 && bytes[3] == 0xE0;
         using var reader = isXls ? ExcelReaderFactory.CreateBinaryReader(ms) : ExcelReaderFactory.CreateCsvReader(ms);
         return new Workbook(CopyToWorkbook(reader, isXls), null);
