@@ -19,7 +19,7 @@ public sealed class GeminiProvider : IAiProvider
     };
 
     private string? _apiKey;
-    private const string BaseUrl = "https://generativelanguage.googleapis.com/v1beta";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("GEMINI_BASE_URL") ?? "https://generativelanguage.googleapis.com/v1beta";
 
     public AiProviderType ProviderType => AiProviderType.Gemini;
     public bool IsConfigured => !string.IsNullOrEmpty(_apiKey);
