@@ -8,6 +8,9 @@ using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
+// Both imaging stacks name these types: the frame is WPF's, the decoder WinRT's.
+using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
+using BitmapDecoder = Windows.Graphics.Imaging.BitmapDecoder;
 
 namespace InsightAiOffice.App.Services
 {

@@ -495,6 +495,14 @@ namespace InsightAiOffice.App.Views
             return item?.DataContext as MemoNode;
         }
 
+        /// <summary>The nearest T above d in the visual tree (d itself included), or null.</summary>
+        private static T? FindAncestor<T>(DependencyObject? d) where T : DependencyObject
+        {
+            while (d != null && d is not T)
+                d = d is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            return d as T;
+        }
+
         // ============================================================
         // クリップから新規メモ
         // ============================================================
