@@ -57,7 +57,8 @@ public static class AiServerHost
     private static JsonObject Error(string type, string message)
         => new() { ["type"] = "error", ["error"] = new JsonObject { ["type"] = type, ["message"] = message } };
 
-    private static int Tokens(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+    /// <summary>A rough count: one token per four characters.</summary>
+    private static int Tokens(string text) => Math.Max(1, (text.Length + 3) / 4);
 
     /// <summary>The reply text both APIs give: the last user text quoted, with what came with it.</summary>
     private static string Reply(string model, string? system, int messageCount, string lastText)
