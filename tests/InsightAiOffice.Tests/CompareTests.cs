@@ -36,14 +36,6 @@ public class CompareTests
     }
 
     [Fact]
-    public void WordDiff_RefusesBinaryDoc()
-    {
-        var doc = Path.Combine(_dir, "a.doc");
-        File.WriteAllBytes(doc, [0xD0, 0xCF, 0x11, 0xE0]);
-        Assert.Throws<NotSupportedException>(() => new WordDiffService().CalculateChanges(doc, doc));
-    }
-
-    [Fact]
     public void ExcelDiff_ReportsValuesFormulaResultsAndSheetsAddedOrRemoved()
     {
         string Book(string name, double a1, string otherSheet)

@@ -69,7 +69,7 @@ public partial class MainViewModel : ObservableObject
     };
 
     private void OnUpgradeRequested(string featureKey)
-        => MessageBox.Show(Owner!, Tr($"この機能（{featureKey}）は有料機能です。試用期間が終了したため、ご利用にはライセンスが必要です。",
+        => MessageBox.Show(Tr($"この機能（{featureKey}）は有料機能です。試用期間が終了したため、ご利用にはライセンスが必要です。",
                                       $"This feature ({featureKey}) is a paid feature. The trial has ended, so a license is required to use it."),
                            Tr("アップグレード", "Upgrade"), MessageBoxButton.OK, MessageBoxImage.Information);
 
@@ -160,7 +160,7 @@ public partial class MainViewModel : ObservableObject
             Filter = "Excel (*.xlsx;*.xlsm;*.xls;*.csv)|*.xlsx;*.xlsm;*.xls;*.csv",
             Title = Tr("解析する Excel ファイルを選択", "Choose an Excel file to analyze")
         };
-        if (dlg.ShowDialog(Owner!) != true) return;
+        if (dlg.ShowDialog() != true) return;
         await AnalyzeFileAsync(dlg.FileName);
     }
 
@@ -208,7 +208,7 @@ public partial class MainViewModel : ObservableObject
             Filter = "Excel (*.xlsx)|*.xlsx|Markdown (*.md)|*.md|JSON (*.json)|*.json",
             FileName = Path.GetFileNameWithoutExtension(_report.FileName) + "_analysis"
         };
-        if (dlg.ShowDialog(Owner!) != true) return;
+        if (dlg.ShowDialog() != true) return;
         try
         {
             var exporter = new ReportExporter();
@@ -323,7 +323,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
         var dlg = new OpenFileDialog { Filter = "PDF (*.pdf)|*.pdf" };
-        if (dlg.ShowDialog(Owner!) != true) return;
+        if (dlg.ShowDialog() != true) return;
         var engine = PdfOcrService.CreateEngine();
         if (engine == null)
         {
