@@ -495,7 +495,10 @@ namespace InsightAiOffice.App.Views
             return item?.DataContext as MemoNode;
         }
 
-        /// <summary>The nearest T above d in the visual tree (d itself included), or null.</summary>
+        /// <summary>
+        /// The nearest T at or above d, walking the visual tree (the logical tree for content elements
+        /// such as a Run), or null.
+        /// </summary>
         private static T? FindAncestor<T>(DependencyObject? d) where T : DependencyObject
         {
             while (d != null && d is not T)
