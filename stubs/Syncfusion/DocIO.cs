@@ -7,7 +7,7 @@ using Syncfusion.DocIO.DLS;
 
 namespace Syncfusion.DocIO
 {
-    public enum FormatType { Automatic, Doc, Docx }
+    public enum FormatType { Doc, Docx }
 }
 
 namespace Syncfusion.DocIO.DLS

@@ -9,14 +9,14 @@ using Syncfusion.Office;
 
 namespace Syncfusion.XlsIO;
 
-public enum ExcelVersion { Excel97to2003, Excel2007, Excel2010, Excel2013, Excel2016, Xlsx }
+public enum ExcelVersion { Xlsx }
 
 public enum WorksheetVisibility { Visible, Hidden, StrongHidden }
 
 public enum ExcelHAlign { HAlignGeneral, HAlignLeft, HAlignCenter, HAlignRight, HAlignFill, HAlignJustify, HAlignCenterAcrossSelection, HAlignDistributed }
 
 /// <summary>Palette colours; a fill that is none of these reads back as its ARGB value.</summary>
-public enum ExcelKnownColors { None = -1, Black = 8, White = 9, Grey_25_percent = 22 }
+public enum ExcelKnownColors { None = -1, Grey_25_percent = 22 }
 
 public sealed class ExcelEngine : IDisposable
 {
@@ -50,7 +50,6 @@ public interface IWorkbook
 
 public interface IWorksheets : IEnumerable<IWorksheet>
 {
-    int Count { get; }
     IWorksheet this[int index] { get; }
     IWorksheet? this[string name] { get; }
     IWorksheet Create(string name);
@@ -100,8 +99,8 @@ public interface IRange
     bool HasFormula { get; }
     string AddressLocal { get; }
     string Value { get; }
-    string Text { get; set; }
-    double Number { get; set; }
+    string Text { set; }
+    double Number { set; }
     IStyle CellStyle { get; }
     bool HasDataValidation { get; }
     void AutofitColumns();
@@ -212,7 +211,6 @@ internal sealed class Workbook : IWorkbook, IWorksheets
     public bool HasMacros => _vba != null;
     public IVbaProject? VbaProject => _vba;
 
-    public int Count => _wb.Worksheets.Count;
     public IWorksheet this[int index] => new Worksheet(_wb.Worksheet(index + 1));
     public IWorksheet? this[string name] => _wb.TryGetWorksheet(name, out var ws) ? new Worksheet(ws) : null;
     public IWorksheet Create(string name) => new Worksheet(_wb.AddWorksheet(name));
@@ -312,8 +310,8 @@ internal sealed class CellRange(IXLWorksheet ws, int row, int column, int lastRo
     public string Formula => Cell.HasFormula ? "=" + Cell.FormulaA1 : "";
     public string AddressLocal => Cell.Address.ToStringRelative();
     public string Value => Cell.HasFormula ? Formula : Cell.Value.ToString();
-    public string Text { get => Cell.GetString(); set => Cell.Value = value; }
-    public double Number { get => Cell.GetDouble(); set => Cell.Value = value; }
+    public string Text { set => Cell.Value = value; }
+    public double Number { set => Cell.Value = value; }
     public bool HasDataValidation => Cell.HasDataValidation;
 
     public void AutofitColumns() => ws.Columns(column, lastColumn).AdjustToContents();
@@ -331,13 +329,7 @@ internal sealed class CellRange(IXLWorksheet ws, int row, int column, int lastRo
             if (color == XLColor.Silver) return ExcelKnownColors.Grey_25_percent;
             return color.ColorType == XLColorType.Color ? (ExcelKnownColors)color.Color.ToArgb() : ExcelKnownColors.None;
         }
-        set => Cell.Style.Fill.BackgroundColor = value switch
-        {
-            ExcelKnownColors.Grey_25_percent => XLColor.Silver,
-            ExcelKnownColors.Black => XLColor.Black,
-            ExcelKnownColors.White => XLColor.White,
-            _ => XLColor.NoColor
-        };
+        set => Cell.Style.Fill.BackgroundColor = value == ExcelKnownColors.Grey_25_percent ? XLColor.Silver : XLColor.NoColor;
     }
 
     public ExcelHAlign HorizontalAlignment => Cell.Style.Alignment.Horizontal switch
