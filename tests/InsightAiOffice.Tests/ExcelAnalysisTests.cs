@@ -96,6 +96,66 @@ public class ExcelAnalysisTests
         Assert.Equal(2, report.Summary.MacroProcedureCount);
     }
 
+    /// <summary>Unquoted and absolute cross-sheet references, a lookup copied over five rows, and a macro that calls another.</summary>
+    private string OrderWorkbook()
+    {
+        var path = Path.Combine(_dir, "order.xlsm");
+        using (var wb = new XLWorkbook())
+        {
+            var prices = wb.AddWorksheet("Prices");
+            var order = wb.AddWorksheet("Order");
+            var calc = wb.AddWorksheet("Calc");
+            for (int r = 2; r <= 6; r++)
+            {
+                prices.Cell(r, 1).Value = $"P{r}"; prices.Cell(r, 2).Value = r * 100;
+                order.Cell(r, 1).Value = $"P{r}"; order.Cell(r, 2).Value = r;
+                calc.Cell(r, 1).FormulaA1 = $"Order!A{r}";
+                calc.Cell(r, 2).FormulaA1 = $"VLOOKUP(A{r},Prices!$A$2:$B$6,2,FALSE)";
+                calc.Cell(r, 3).FormulaA1 = $"B{r}*Order!B{r}";
+                calc.Cell(r, 4).FormulaA1 = $"C{r}/$C$8";
+            }
+            order.Cell("B8").FormulaA1 = "SUM(B2:B6)";
+            calc.Cell("C8").FormulaA1 = "SUM(C2:C6)";
+            var output = wb.AddWorksheet("Output");
+            output.Cell("B2").FormulaA1 = "SUM(Calc!$D$2:$D$6)";
+            output.Cell("B3").FormulaA1 = "B2*1.1";
+            wb.SaveAs(path);
+        }
+        VbaTestProject.AddToPackage(path, "Module1",
+            "Attribute VB_Name = \"Module1\"\r\nSub UpdatePrices()\r\n    Range(\"B2\") = 100\r\n    [C3] = 5\r\n    x = Cells(2, 3)\r\n" +
+            "    Call RecalcTotals\r\nEnd Sub\r\n\r\nSub RecalcTotals()\r\n    Calculate\r\nEnd Sub\r\n");
+        return path;
+    }
+
+    [Fact]
+    public async Task Analyze_LinksUnquotedAndAbsoluteReferences_CountsRuleCells_AndReadsMacroCalls()
+    {
+        var report = await new ExcelLogicAnalyzerService().AnalyzeAsync(OrderWorkbook());
+        var graph = report.DependencyGraph;
+
+        var lookup = graph.Nodes.Single(n => n.Cell.FullAddress == "Calc!B2");
+        Assert.Equal(["Calc!A2", "Prices!A2", "Prices!B6"], lookup.Precedents.Select(p => p.FullAddress));
+        Assert.Equal(["Calc->Order", "Calc->Prices", "Output->Calc"],
+            graph.CrossSheetDependencies.Select(d => $"{d.SourceSheet}->{d.TargetSheet}").Order());
+        var refs = report.SheetClassifications.ToDictionary(s => s.SheetName, s => s.ReferencesTo.Order().ToList());
+        Assert.Equal(["Order", "Prices"], refs["Calc"]);
+        Assert.Equal(["Calc"], refs["Output"]);
+        Assert.Equal(["Prices"], report.FormulaCatalog.Entries.Single(e => e.RawFormula.StartsWith("=VLOOKUP")).InputCells.Select(c => c.SheetName));
+
+        // Calc!A2 -> B2 -> C2 -> C8 -> D2 -> Output!B2 -> B3, through $C$8 and Calc!$D$2
+        Assert.Equal(6, graph.MaxDepth);
+        Assert.DoesNotContain(graph.EntryPoints, e => e.Address.Contains('$'));
+        Assert.Contains(graph.Terminals, t => t.FullAddress == "Output!B3");
+        Assert.DoesNotContain(graph.Terminals, t => t.FullAddress is "Calc!A2" or "Calc!C8" or "Output!B2");
+
+        Assert.Equal("Calc の 5 セル（例: B2）", report.BusinessRules[0].SourceLocation);
+
+        var update = report.MacroAnalysis.Modules.Single().Procedures.Single(p => p.Name == "UpdatePrices");
+        Assert.Equal(["RecalcTotals"], update.CalledProcedures);
+        Assert.Equal(["B2", "C3"], update.CellsWritten);
+        Assert.Equal(["C2"], update.CellsRead);
+    }
+
     private const string RulesJson = "```json\n[{\"id\":1,\"name\":\"諸経費\",\"condition\":\"常に\",\"action\":\"直接工事費×8%\",\"sourceLocation\":\"原価集計!B4\",\"notes\":\"\"}]\n```";
     private const string FlowJson = "{\"name\":\"見積\",\"description\":\"原価から見積へ\",\"steps\":[{\"order\":1,\"action\":\"単価参照\",\"type\":\"Lookup\",\"inputs\":[\"コード\"],\"outputs\":[\"単価\"]}],\"mermaidDiagram\":\"graph TD\\n A-->B\"}";
     private const string ModelJson = "Here it is: {\"tables\":[{\"name\":\"unit_prices\",\"sourceSheet\":\"単価マスタ\",\"columns\":[{\"name\":\"code\",\"dataType\":\"string\"}],\"primaryKeyColumns\":[\"code\"]}],\"relationships\":[{\"fromTable\":\"work_items\",\"fromColumn\":\"code\",\"toTable\":\"unit_prices\",\"toColumn\":\"code\"}],\"erDiagram\":\"erDiagram\",\"complexity\":\"High\",\"migrationNotes\":\"n\"}";

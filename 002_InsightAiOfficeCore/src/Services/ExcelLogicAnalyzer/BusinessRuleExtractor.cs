@@ -37,13 +37,13 @@ public class BusinessRuleExtractor
             .Where(e => !string.IsNullOrWhiteSpace(e.RawFormula))
             .GroupBy(e => Normalize(e.RawFormula))
             .Where(g => !IsPassthrough(g.Key))
-            .OrderByDescending(g => g.Count())
+            .OrderByDescending(g => g.Sum(e => e.PatternCount))
             .ToList();
 
         foreach (var g in groups.Take(40))
         {
             var rep = g.First();
-            int cnt = g.Count();
+            int cnt = g.Sum(e => e.PatternCount);
             var (name, cond, action) = Describe(rep, isEnglish);
             // The first non-empty cleaned row header in the group is used, not just the header of
             // the representative entry.

@@ -114,13 +114,9 @@ public partial class DependencyGraphBuilder
             .Select(CellAddress.Parse)
             .ToList();
 
-        var allDependents = _nodes.Values
-            .SelectMany(n => n.Dependents.Select(d => d.FullAddress))
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
-
         // Terminals are formula cells that no other scanned formula reads, i.e. final outputs.
         graph.Terminals = _nodes.Values
-            .Where(n => !allDependents.Contains(n.Cell.FullAddress))
+            .Where(n => n.Dependents.Count == 0)
             .Select(n => n.Cell)
             .ToList();
 
@@ -136,12 +132,15 @@ public partial class DependencyGraphBuilder
         foreach (Match m in CellRefWithSheetRegex().Matches(formula))
         {
             var sheetGroup = m.Groups["sheet"].Value.Trim('\'');
-            var cellRef = m.Groups["cell"].Value;
+            var cellRef = m.Groups["cell"].Value.Replace("$", "");
 
             if (string.IsNullOrEmpty(sheetGroup))
                 sheetGroup = currentSheet;
 
             refs.Add(new CellAddress(sheetGroup, cellRef));
+            // The second corner of a range belongs to the same sheet as the first.
+            if (m.Groups["end"].Success)
+                refs.Add(new CellAddress(sheetGroup, m.Groups["end"].Value.Replace("$", "")));
         }
 
         return refs.DistinctBy(r => r.FullAddress).ToList();
@@ -275,9 +274,10 @@ public partial class DependencyGraphBuilder
     }
 
     /// <summary>
-    /// The sheet group stops at a quote or "!", and the cell part only matches upper-case column
-    /// letters of 1 to 3 characters followed by a row number.
+    /// A quoted sheet name runs between the quotes; an unquoted one is a run of word characters and
+    /// dots, so no formula text before it is taken in. The cell part only matches upper-case column
+    /// letters of 1 to 3 characters followed by a row number, with an optional ":end" corner.
     /// </summary>
-    [GeneratedRegex(@"(?:'?(?<sheet>[^'!]+)'?!)?(?<cell>\$?[A-Z]{1,3}\$?\d+)")]
+    [GeneratedRegex(@"(?:(?:'(?<sheet>[^']+)'|(?<sheet>[\w.]+))!)?(?<cell>\$?[A-Z]{1,3}\$?\d+)(?::(?<end>\$?[A-Z]{1,3}\$?\d+))?")]
     private static partial Regex CellRefWithSheetRegex();
 }

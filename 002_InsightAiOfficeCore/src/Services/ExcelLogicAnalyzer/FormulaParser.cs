@@ -158,7 +158,7 @@ public static partial class FormulaParser
     }
 
     // ── Reference extraction ──────────────────────────────────────────────
-    [GeneratedRegex(@"'?([^'!]+)'?!", RegexOptions.None)]
+    [GeneratedRegex(@"(?:'(?<1>[^']+)'|(?<1>[\w.]+))!", RegexOptions.None)]
     private static partial Regex SheetRefRegex();
 
     /// <summary>
@@ -177,8 +177,8 @@ public static partial class FormulaParser
 
     public static List<string> ExtractSheetReferences(string formula)
     {
-        // Captures the text before each "!", with or without quotes. An unquoted match can pull in
-        // preceding formula text, such as "=SUM(Sheet2" instead of "Sheet2".
+        // Captures the sheet name before each "!": the text between quotes, or else the run of word
+        // characters and dots, so "=SUM(Sheet2!A1)" gives "Sheet2".
         return SheetRefRegex()
             .Matches(formula)
             .Select(m => m.Groups[1].Value.Trim('\''))

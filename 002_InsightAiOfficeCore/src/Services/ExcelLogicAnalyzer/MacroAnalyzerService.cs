@@ -189,10 +189,10 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
             var callMatches = CallRegex().Matches(body);
             foreach (Match m in callMatches)
             {
-                // Group 1 is set only for the "Call X" form; for bare-word matches it is empty,
-                // and those empty names are added as well.
+                // Group 1 is set only for the "Call X" form; bare-word matches leave it empty and
+                // are skipped.
                 var name = m.Groups[1].Value;
-                if (!name.Equals(selfName, StringComparison.OrdinalIgnoreCase))
+                if (name.Length > 0 && !name.Equals(selfName, StringComparison.OrdinalIgnoreCase))
                     called.Add(name);
             }
             return called.ToList();
@@ -204,9 +204,11 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
             var readMatches = RangeAccessRegex().Matches(body);
             foreach (Match m in readMatches)
             {
-                // Only group 1 is read, so Cells(r, c) and [A1] matches add an empty string to the
-                // read or write list.
-                var cellRef = m.Groups[1].Value;
+                // Range("A1") fills group 1, [A1] group 4, and Cells(row, col) groups 2 and 3, which
+                // are turned into an A1 address: Cells(2, 3) gives "C2".
+                var cellRef = m.Groups[1].Success ? m.Groups[1].Value
+                    : m.Groups[4].Success ? m.Groups[4].Value
+                    : ColumnLetters(int.Parse(m.Groups[3].Value)) + m.Groups[2].Value;
 
                 // Determine if it's a write (assignment target) or read
                 // Simple heuristic: if the reference is followed by =, it's a write
@@ -220,6 +222,14 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
                 else
                     proc.CellsRead.Add(cellRef);
             }
+        }
+
+        private static string ColumnLetters(int column)
+        {
+            var letters = "";
+            for (; column > 0; column = (column - 1) / 26)
+                letters = (char)('A' + (column - 1) % 26) + letters;
+            return letters;
         }
 
         private List<string> ExtractExternalCalls(string body)
