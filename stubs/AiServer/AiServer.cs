@@ -42,11 +42,22 @@ public static class AiServerHost
         string body;
         using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
         var path = ctx.Request.Url!.AbsolutePath;
-        (int status, JsonNode reply) = ctx.Request.HttpMethod != "POST" ? (404, Error("not_found", "Unknown route"))
-            : path == "/v1/messages" ? Anthropic(ctx.Request.Headers["x-api-key"], JsonNode.Parse(body)!)
-            : path.StartsWith("/v1beta/models/") && path.EndsWith(":generateContent")
-                ? Gemini(ctx.Request.QueryString["key"], path["/v1beta/models/".Length..^":generateContent".Length], JsonNode.Parse(body)!)
-            : (404, Error("not_found", "Unknown route " + path));
+        int status;
+        JsonNode reply;
+        try
+        {
+            (status, reply) = ctx.Request.HttpMethod != "POST" ? (404, Error("not_found", "Unknown route"))
+                : path == "/v1/messages" ? Anthropic(ctx.Request.Headers["x-api-key"], JsonNode.Parse(body)!)
+                : path.StartsWith("/v1beta/models/") && path.EndsWith(":generateContent")
+                    ? Gemini(ctx.Request.QueryString["key"], path["/v1beta/models/".Length..^":generateContent".Length], JsonNode.Parse(body)!)
+                : (404, Error("not_found", "Unknown route " + path));
+        }
+        catch (Exception ex)
+        {
+            // A body that is not JSON or lacks what is read gets an error reply in the API's own shape.
+            var message = "The request body could not be read: " + ex.Message;
+            (status, reply) = (400, path.StartsWith("/v1beta/") ? GeminiError(400, "INVALID_ARGUMENT", message) : Error("invalid_request_error", message));
+        }
         var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
         ctx.Response.StatusCode = status;
         ctx.Response.ContentType = "application/json";
@@ -56,6 +67,17 @@ public static class AiServerHost
 
     private static JsonObject Error(string type, string message)
         => new() { ["type"] = "error", ["error"] = new JsonObject { ["type"] = type, ["message"] = message } };
+
+    private static JsonObject GeminiError(int code, string status, string message)
+        => new() { ["error"] = new JsonObject { ["code"] = code, ["status"] = status, ["message"] = message } };
+
+    /// <summary>The types the Messages API accepts for these members when they are present.</summary>
+    private static readonly (string Member, string Expected, Func<JsonNode?, bool> Valid)[] MemberTypes =
+    [
+        ("system", "a string or a list of blocks", n => n is JsonArray || n?.GetValueKind() == System.Text.Json.JsonValueKind.String),
+        ("tools", "a list", n => n is JsonArray),
+        ("tool_choice", "an object", n => n is JsonObject)
+    ];
 
     /// <summary>A rough count: one token per four characters.</summary>
     private static int Tokens(string text) => Math.Max(1, (text.Length + 3) / 4);
@@ -71,7 +93,10 @@ public static class AiServerHost
         var model = (string?)request["model"] ?? "";
         if (!model.StartsWith("claude-"))
             return (404, Error("not_found_error", "model: " + model));
-        var system = (string?)request["system"];
+        foreach (var (member, expected, valid) in MemberTypes)
+            if (request.AsObject().TryGetPropertyValue(member, out var value) && !valid(value))
+                return (400, Error("invalid_request_error", $"{member}: Input should be {expected}"));
+        var system = ContentText(request["system"]);
         var messages = request["messages"]!.AsArray();
         var last = messages[^1]!["content"]!;
         var blocks = last is JsonArray arr ? arr : new JsonArray(new JsonObject { ["type"] = "text", ["text"] = (string?)last });
@@ -105,11 +130,9 @@ public static class AiServerHost
     private static (int, JsonNode) Gemini(string? key, string model, JsonNode request)
     {
         if (string.IsNullOrEmpty(key))
-            return (400, new JsonObject { ["error"] = new JsonObject { ["code"] = 400, ["status"] = "INVALID_ARGUMENT",
-                ["message"] = "Method doesn't allow unregistered callers. Please use an API key." } });
+            return (400, GeminiError(400, "INVALID_ARGUMENT", "Method doesn't allow unregistered callers. Please use an API key."));
         if (!model.StartsWith("gemini-"))
-            return (404, new JsonObject { ["error"] = new JsonObject { ["code"] = 404, ["status"] = "NOT_FOUND",
-                ["message"] = $"models/{model} is not found for API version v1beta, or is not supported for generateContent." } });
+            return (404, GeminiError(404, "NOT_FOUND", $"models/{model} is not found for API version v1beta, or is not supported for generateContent."));
         var contents = request["contents"]!.AsArray();
         var parts = contents[^1]!["parts"]!.AsArray();
         var system = (string?)request["systemInstruction"]?["parts"]?[0]?["text"];

@@ -28,7 +28,7 @@ public class SharedServiceTests
     }
 
     [Fact]
-    public void TrialGate_FirstRunIsEntitled_ExpiredTrialRefusesAndAsksForUpgrade()
+    public void TrialGate_FirstRunIsEntitled_ExpiredOrDamagedTrialRefuses_FutureStartAddsNoDays()
     {
         var license = new InsightLicenseManager("TRIAL", "Trial Test");
         EntitlementGate.Init(license);
@@ -50,5 +50,12 @@ public class SharedServiceTests
             Assert.Equal(["pdf_ocr"], asked);
         }
         finally { EntitlementGate.UpgradeRequested -= asked.Add; }
+
+        File.WriteAllText(trialFile, "{damaged");  // a damaged file does not start a new trial
+        EntitlementGate.Init(license);
+        Assert.False(EntitlementGate.IsEntitled);
+        File.WriteAllText(trialFile, JsonSerializer.Serialize(DateTime.Today.AddYears(1)));
+        EntitlementGate.Init(license);
+        Assert.Equal(30, EntitlementGate.TrialDaysLeft);
     }
 }

@@ -63,7 +63,7 @@ public partial class MainViewModel : ObservableObject
 
     private static IAiProvider CreateAiProvider() => AiProviderConfig.Load("IAOF").ProviderType switch
     {
-        AiProviderType.Cli => new CliProvider(),
+        AiProviderType.Cli when EntitlementGate.IsEntitled => new CliProvider(),
         AiProviderType.Gemini => new GeminiProvider(),
         _ => new ClaudeProvider()
     };

@@ -92,7 +92,7 @@ public sealed class ClaudeApiClient : IDisposable
         };
         using var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/v1/messages")
         {
-            Content = new StringContent(JsonSerializer.Serialize(body, JsonOptions.IgnoreNull), Encoding.UTF8, "application/json")
+            Content = new StringContent(JsonSerializer.Serialize(body.Where(p => p.Value != null).ToDictionary(), JsonOptions.IgnoreNull), Encoding.UTF8, "application/json")
         };
         if (!string.IsNullOrEmpty(_apiKey)) request.Headers.Add("x-api-key", _apiKey);
         request.Headers.Add("anthropic-version", ApiVersion);

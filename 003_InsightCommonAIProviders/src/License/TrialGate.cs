@@ -20,14 +20,20 @@ public static class TrialGate
         _license = license;
         _trialDays = trialDays;
         var path = InsightCommon.AppDataPaths.ProductFile(license.ProductCode, "trial.json");
+        // Only a missing file starts a trial; one that cannot be read counts as a trial that has ended.
+        if (!File.Exists(path))
+        {
+            _firstUse = DateTime.Today;
+            File.WriteAllText(path, JsonSerializer.Serialize(_firstUse));
+            return;
+        }
         try
         {
             _firstUse = JsonSerializer.Deserialize<DateTime>(File.ReadAllText(path));
         }
         catch (Exception ex) when (ex is IOException or JsonException)
         {
-            _firstUse = DateTime.Today;
-            File.WriteAllText(path, JsonSerializer.Serialize(_firstUse));
+            _firstUse = DateTime.MinValue;
         }
     }
 
@@ -35,7 +41,8 @@ public static class TrialGate
     public static bool IsTrialActive => TrialDaysLeft > 0;
     public static bool IsEntitled => IsPaidActive || IsTrialActive;
 
-    public static int TrialDaysLeft => _license == null ? 0 : Math.Max(0, _trialDays - (DateTime.Today - _firstUse.Date).Days);
+    /// <summary>Never more than the trial's length, so a first-use date in the future adds no days.</summary>
+    public static int TrialDaysLeft => _license == null ? 0 : Math.Clamp(_trialDays - (DateTime.Today - _firstUse.Date).Days, 0, _trialDays);
 
     public static bool RequireEntitled(string featureKey)
     {
