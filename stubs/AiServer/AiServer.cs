@@ -1,7 +1,8 @@
 // Stand-in for the Anthropic Messages API (POST /v1/messages) and the Gemini generateContent API
 // (POST /v1beta/models/{model}:generateContent), listening on loopback only. Replies are computed
 // from the request: text that quotes the last user message, or, when tools are offered and the
-// last message is not a tool result, a call of the requested (or first) tool.
+// last message is not a tool result, a call of the requested (or first) tool. A request it cannot
+// read, or whose system, tools or tool_choice has the wrong type, gets a 400 in the API's own shape.
 // Start: dotnet run --project stubs/AiServer -- 8765   (then ANTHROPIC_BASE_URL=http://127.0.0.1:8765,
 // GEMINI_BASE_URL=http://127.0.0.1:8765/v1beta)
 using System.Net;

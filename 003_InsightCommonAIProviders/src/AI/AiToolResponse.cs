@@ -5,7 +5,7 @@ namespace InsightCommon.AI;
 
 public static class JsonOptions
 {
-    /// <summary>Leaves null members out of request bodies.</summary>
+    /// <summary>Leaves null properties of objects out of request bodies; a dictionary's null entries are still written.</summary>
     public static readonly JsonSerializerOptions IgnoreNull = new()
     {
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
