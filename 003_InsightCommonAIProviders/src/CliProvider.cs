@@ -134,6 +134,13 @@ public sealed class CliProvider : IAiProvider
             throw new InvalidOperationException(
                 "Claude Code CLI が見つかりません。`claude` コマンドが PATH に通っていることを確認してください。");
 
+        // ProcessStartInfo.FileName は **生の exe 名 or フルパス** が基本だが、
+        // PATH から Resolve した結果が .cmd / .bat の場合は Process.Start が直接起動に失敗する
+        // （Win32 ERROR_BAD_EXE_FORMAT = 193）。ここではフルパスを cmd.exe /c 経由で
+        // ラップして確実に起動できるようにする。
+        bool isBatch = cliPath.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) ||
+                       cliPath.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
+
         // stdin に流す方式（プロンプト本文は ArgumentList に入れない）
         var args = new List<string>
         {
@@ -143,7 +150,17 @@ public sealed class CliProvider : IAiProvider
         };
 
         // A whitespace-only system prompt is dropped rather than sent as an empty flag value.
-        if (!string.IsNullOrWhiteSpace(systemPrompt))
+        // cmd.exe would read the text as part of its command line, so a batch CLI gets it in a
+        // temporary file through --system-prompt-file instead.
+        string? systemPromptFile = null;
+        if (!string.IsNullOrWhiteSpace(systemPrompt) && isBatch)
+        {
+            systemPromptFile = Path.GetTempFileName();
+            File.WriteAllText(systemPromptFile, systemPrompt, new UTF8Encoding(false));
+            args.Add("--system-prompt-file");
+            args.Add(systemPromptFile);
+        }
+        else if (!string.IsNullOrWhiteSpace(systemPrompt))
         {
             args.Add("--system-prompt");
             args.Add(systemPrompt);
@@ -158,13 +175,6 @@ public sealed class CliProvider : IAiProvider
             // versions of one family reach the CLI as the same model.
             args.Add(MapModelToCli(_currentModel));
         }
-
-        // ProcessStartInfo.FileName は **生の exe 名 or フルパス** が基本だが、
-        // PATH から Resolve した結果が .cmd / .bat の場合は Process.Start が直接起動に失敗する
-        // （Win32 ERROR_BAD_EXE_FORMAT = 193）。ここではフルパスを cmd.exe /c 経由で
-        // ラップして確実に起動できるようにする。
-        bool isBatch = cliPath.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) ||
-                       cliPath.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
 
         var psi = new ProcessStartInfo
         {
@@ -239,6 +249,10 @@ public sealed class CliProvider : IAiProvider
             // message.
             try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { }
             throw new OperationCanceledException("Claude Code CLI の応答がタイムアウトしました（180秒）。", ct);
+        }
+        finally
+        {
+            if (systemPromptFile != null) try { File.Delete(systemPromptFile); } catch (IOException) { }
         }
 
         // A non-zero exit reports the stderr collected so far. Stdout is ignored in this case.

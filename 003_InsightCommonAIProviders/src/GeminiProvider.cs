@@ -224,9 +224,10 @@ public sealed class GeminiProvider : IAiProvider
                             // User ロール内の tool_result → functionResponse 部分に変換
                             // （Claude はユーザーロールに tool_result コンテンツブロックを含めるため）
                             var toolUseId = itemObj.TryGetValue("tool_use_id", out var idO) ? idO?.ToString() : "";
-                            // Non-string content falls back to its ToString text instead of
-                            // serialized JSON.
-                            var resultContent = itemObj.TryGetValue("content", out var rcO) ? rcO?.ToString() : "";
+                            // A string or JSON element is sent as its text; other content, such as a
+                            // list of content blocks, as serialized JSON.
+                            var resultContent = itemObj.TryGetValue("content", out var rcO)
+                                ? (rcO is null or string or JsonElement ? rcO?.ToString() : JsonSerializer.Serialize(rcO)) : "";
                             // If the id has no recorded tool_use, the id itself is used as the
                             // function name.
                             var fnName = toolUseId != null && idToName.TryGetValue(toolUseId, out var n)
@@ -357,9 +358,11 @@ public sealed class GeminiProvider : IAiProvider
             }
             return text.Length > 0 ? text.ToString() : "(空の応答)";
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            return $"(応答の解析に失敗しました)";
+            // A reply without the expected shape, such as a blocked answer with no content, is
+            // an error, not the model's text.
+            throw new HttpRequestException($"(応答の解析に失敗しました): {ex.Message}", ex);
         }
     }
 

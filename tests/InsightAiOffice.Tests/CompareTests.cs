@@ -82,6 +82,10 @@ public class CompareTests
 
         Assert.Equal(["Modified Slide 1 / Body: Old text -> New text", "Added Slide 1 / Fresh:  -> hi",
                       "Deleted Slide 1 / Gone: bye -> "], changes);
+
+        var broken = Path.Combine(_dir, "broken.pptx");
+        File.WriteAllText(broken, "not a package");
+        Assert.Throws<InvalidDataException>(() => new PptxDiffService().CalculateChanges(broken, right));
     }
 
     [Fact]
@@ -105,6 +109,7 @@ public class CompareTests
         Assert.IsType<ExcelDiffService>(resolver.Resolve(".csv"));
         Assert.IsType<PdfDiffService>(resolver.Resolve(".pdf"));
         Assert.Null(resolver.Resolve(".xyz"));
+        Assert.Null(resolver.Resolve(".ppt"));  // the binary format is not read
         Assert.True(resolver.IsSameFormat("a.XLSX", "b.xlsx"));
         Assert.False(resolver.IsSameFormat("a.docx", "b.pdf"));
     }

@@ -94,6 +94,10 @@ public class ExcelAnalysisTests
         Assert.Equal(ProcedureType.Function, module.Procedures[1].Type);
         Assert.Equal(RiskLevel.High, report.MacroAnalysis.OverallRisk);
         Assert.Equal(2, report.Summary.MacroProcedureCount);
+
+        // A proposal without a complexity leaves the estimate: macros 3 + cycle 2 = High.
+        report.DataModel = new DataModelProposal();
+        Assert.Equal(MigrationComplexity.High, report.Summary.MigrationComplexity);
     }
 
     /// <summary>Unquoted and absolute cross-sheet references, a lookup copied over five rows, and a macro that calls another.</summary>
@@ -119,11 +123,14 @@ public class ExcelAnalysisTests
             var output = wb.AddWorksheet("Output");
             output.Cell("B2").FormulaA1 = "SUM(Calc!$D$2:$D$6)";
             output.Cell("B3").FormulaA1 = "B2*1.1";
+            order.Cell("D1").Value = "Extra"; order.Cell("D2").Value = 4;
+            order.Range("D1:D2").CreateTable("Extras");
+            output.Cell("B4").FormulaA1 = "SUM(Extras[Extra])";
             wb.SaveAs(path);
         }
         VbaTestProject.AddToPackage(path, "Module1",
             "Attribute VB_Name = \"Module1\"\r\nSub UpdatePrices()\r\n    Range(\"B2\") = 100\r\n    [C3] = 5\r\n    x = Cells(2, 3)\r\n" +
-            "    Call RecalcTotals\r\nEnd Sub\r\n\r\nSub RecalcTotals()\r\n    Calculate\r\nEnd Sub\r\n");
+            "    Range(\"D4\").Value = 7\r\n    Call RecalcTotals\r\n    LogChange \"B2\"\r\nEnd Sub\r\n\r\nSub RecalcTotals()\r\n    Calculate\r\nEnd Sub\r\n");
         return path;
     }
 
@@ -149,10 +156,11 @@ public class ExcelAnalysisTests
         Assert.DoesNotContain(graph.Terminals, t => t.FullAddress is "Calc!A2" or "Calc!C8" or "Output!B2");
 
         Assert.Equal("Calc の 5 セル（例: B2）", report.BusinessRules[0].SourceLocation);
+        Assert.DoesNotContain(report.Risks, r => r.Category == "外部リンク");  // Extras[Extra] is a table of this file
 
         var update = report.MacroAnalysis.Modules.Single().Procedures.Single(p => p.Name == "UpdatePrices");
-        Assert.Equal(["RecalcTotals"], update.CalledProcedures);
-        Assert.Equal(["B2", "C3"], update.CellsWritten);
+        Assert.Equal(["RecalcTotals", "LogChange"], update.CalledProcedures);
+        Assert.Equal(["B2", "C3", "D4"], update.CellsWritten);
         Assert.Equal(["C2"], update.CellsRead);
     }
 
@@ -181,13 +189,11 @@ public class ExcelAnalysisTests
     }
 
     [Fact]
-    public async Task PhaseThree_NonJsonRepliesLeaveEmptyResults_AndProviderErrorsGoToTheSummary()
+    public async Task PhaseThree_UnreadableRepliesAndProviderErrorsGoToTheSummary()
     {
         var plain = await new ExcelLogicAnalyzerService((_, _, _) => Task.FromResult("no idea")).AnalyzeAsync(Sample("en"));
-        Assert.Empty(plain.BusinessRules);
-        Assert.Empty(plain.ProcessFlow!.Steps);
-        Assert.Empty(plain.DataModel!.Tables);
-        Assert.Equal("no idea", plain.AiSummary);
+        Assert.StartsWith("AI 解析中にエラーが発生しました: ", plain.AiSummary);
+        Assert.NotEmpty(plain.BusinessRules);
 
         var failing = await new ExcelLogicAnalyzerService((_, _, _) => throw new HttpRequestException("quota exceeded")).AnalyzeAsync(Sample("en"));
         Assert.Equal("AI 解析中にエラーが発生しました: quota exceeded", failing.AiSummary);

@@ -145,6 +145,8 @@ namespace InsightAiOffice.App.Views
             try
             {
                 if (_hwnd != IntPtr.Zero) RemoveClipboardFormatListener(_hwnd);
+                // OnLoaded adds the hook again when the view comes back.
+                if (_hwnd != IntPtr.Zero) System.Windows.Interop.HwndSource.FromHwnd(_hwnd)?.RemoveHook(WndProc);
             }
             catch { }
         }
@@ -294,7 +296,8 @@ namespace InsightAiOffice.App.Views
             if (!ConfirmDialog.Show(Window.GetWindow(this), Tr("削除の確認", "Confirm deletion"), msg,
                                     Tr("削除", "Delete"), false)) return;
 
-            if (_current != null && _current.FullPath == node.FullPath)
+            // The open note goes when it is deleted itself or with the folder that holds it.
+            if (_current != null && (_current.FullPath == node.FullPath || node.IsFolder && IsInside(_current.FullPath, node.FullPath)))
             {
                 // _current is cleared before the editor text is emptied. The resulting TextChanged
                 // then sees no current note and schedules no save of empty text.
@@ -402,6 +405,7 @@ namespace InsightAiOffice.App.Views
                     _current = null;          // パスが変わったので作り直す
                     SelectByPath(newPath);
                 }
+                if (dragged.IsFolder) FollowCurrent(dragged.FullPath, newPath);
                 SaveStatus.Text = Tr("移動しました", "Moved");
             }
             e.Handled = true;
@@ -471,8 +475,27 @@ namespace InsightAiOffice.App.Views
             var neu = InputDialog.Show(Window.GetWindow(this), Tr("名前を変更", "Rename"), Tr("新しいフォルダ名", "New folder name"),
                                        node.Name, "\uE8F4");
             if (string.IsNullOrWhiteSpace(neu)) return;
-            _service.RenameFolder(node.FullPath, neu!);
+            // Pending edits are written to the old path before the folder is renamed.
+            SaveCurrent();
+            var renamed = _service.RenameFolder(node.FullPath, neu!);
             RefreshTree(null);
+            FollowCurrent(node.FullPath, renamed);
+        }
+
+        private static bool IsInside(string path, string folder)
+            => path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// When the open note lay in a folder that moved from oldFolder to newFolder, it is opened
+        /// again at its new path, so later saves go there.
+        /// </summary>
+        private void FollowCurrent(string oldFolder, string newFolder)
+        {
+            if (_current == null || !IsInside(_current.FullPath, oldFolder)) return;
+            var path = newFolder + _current.FullPath[oldFolder.Length..];
+            // Cleared first, so the selection change skips SaveCurrent to the old path.
+            _current = null;
+            SelectByPath(path);
         }
 
         private void RevealInExplorer(MemoNode node)
@@ -664,6 +687,8 @@ namespace InsightAiOffice.App.Views
             // When no note is open, InsertText does nothing.
             string sel = MemoEditor.SelectedText;
             string label = string.IsNullOrEmpty(sel) ? Tr("テキスト", "text") : sel;
+            // The selection becomes the label, so it is taken out before the link goes in.
+            if (MemoEditor.IsEnabled && !string.IsNullOrEmpty(sel)) MemoEditor.SelectedText = "";
             InsertText($"[{label}](url)");
         }
     }

@@ -15,7 +15,7 @@ public static class ExcelNormalizer
     /// </summary>
     public static string Normalize(string filePath)
     {
-        var tempPath = Path.Combine(Path.GetTempPath(), $"insight_{Path.GetFileNameWithoutExtension(filePath)}_{DateTime.Now:HHmmss}.xlsx");
+        var tempPath = Path.Combine(Path.GetTempPath(), $"insight_{Path.GetFileNameWithoutExtension(filePath)}_{DateTime.Now:HHmmss}_{Guid.NewGuid():N}.xlsx");
         using (var engine = new ExcelEngine())
         {
             var app = engine.Excel;
@@ -53,6 +53,7 @@ public static class ExcelNormalizer
         }
 
         var hasEmptyDrawing = false;
+        var removedDrawings = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in new List<string>(entries.Keys))
         {
             if (kv.StartsWith("xl/drawings/drawing") && kv.EndsWith(".xml"))
@@ -61,6 +62,7 @@ public static class ExcelNormalizer
                 if (!content.Contains("<xdr:twoCellAnchor") && !content.Contains("<xdr:oneCellAnchor"))
                 {
                     entries.Remove(kv);
+                    removedDrawings.Add(Path.GetFileName(kv));
                     hasEmptyDrawing = true;
                 }
             }
@@ -68,13 +70,22 @@ public static class ExcelNormalizer
 
         if (!hasEmptyDrawing) return; // No fix needed
 
-        // Remove drawing references from sheets + rels
+        // Remove drawing references from sheets + rels, only those that lead to a removed drawing
+        bool TargetsRemoved(string rel) => removedDrawings.Contains(Path.GetFileName(
+            System.Text.RegularExpressions.Regex.Match(rel, "Target=\"([^\"]*)\"").Groups[1].Value));
         foreach (var kv in new List<string>(entries.Keys))
         {
             if (kv.StartsWith("xl/worksheets/sheet") && kv.EndsWith(".xml"))
             {
                 var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
-                var modified = System.Text.RegularExpressions.Regex.Replace(content, "<drawing\\s+r:id=\"[^\"]*\"\\s*/>", "");
+                var rels = entries.TryGetValue($"xl/worksheets/_rels/{Path.GetFileName(kv)}.rels", out var relsBytes)
+                    ? System.Text.Encoding.UTF8.GetString(relsBytes) : "";
+                var removedIds = System.Text.RegularExpressions.Regex.Matches(rels, "<Relationship[^>]*/?>")
+                    .Where(r => TargetsRemoved(r.Value))
+                    .Select(r => System.Text.RegularExpressions.Regex.Match(r.Value, "\\bId=\"([^\"]*)\"").Groups[1].Value)
+                    .ToHashSet();
+                var modified = System.Text.RegularExpressions.Regex.Replace(content, "<drawing\\s+r:id=\"([^\"]*)\"\\s*/>",
+                    m => removedIds.Contains(m.Groups[1].Value) ? "" : m.Value);
                 if (modified != content) entries[kv] = System.Text.Encoding.UTF8.GetBytes(modified);
             }
         }
@@ -84,7 +95,7 @@ public static class ExcelNormalizer
             {
                 var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
                 var modified = System.Text.RegularExpressions.Regex.Replace(
-                    content, "<Relationship[^>]*Target=\"[^\"]*drawing\\d+\\.xml\"[^>]*/?>", "");
+                    content, "<Relationship[^>]*Target=\"[^\"]*drawing\\d+\\.xml\"[^>]*/?>", m => TargetsRemoved(m.Value) ? "" : m.Value);
                 if (modified != content) entries[kv] = System.Text.Encoding.UTF8.GetBytes(modified);
             }
         }

@@ -11,9 +11,10 @@ public class DataModelProposal
     public string ERDiagram { get; set; } = "";
     public string MigrationNotes { get; set; } = "";
     /// <summary>
-    /// When set on a report's DataModel, this value replaces the estimate in AnalysisSummary.
+    /// When set on a report's DataModel, this value replaces the estimate in AnalysisSummary; left
+    /// null, the estimate is used.
     /// </summary>
-    public MigrationComplexity Complexity { get; set; }
+    public MigrationComplexity? Complexity { get; set; }
 }
 
 /// <summary>

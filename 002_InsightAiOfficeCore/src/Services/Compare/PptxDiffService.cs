@@ -14,7 +14,8 @@ namespace InsightAiOffice.Core.Services.Compare
     /// </summary>
     public class PptxDiffService : IDocumentDiffService
     {
-        public IReadOnlyList<string> SupportedExtensions { get; } = new[] { ".pptx", ".ppt" };
+        // Only the zip package format is read; the binary .ppt format is not offered.
+        public IReadOnlyList<string> SupportedExtensions { get; } = new[] { ".pptx" };
 
         private static readonly XNamespace A = "http://schemas.openxmlformats.org/drawingml/2006/main";
         private static readonly XNamespace P = "http://schemas.openxmlformats.org/presentationml/2006/main";
@@ -94,9 +95,9 @@ namespace InsightAiOffice.Core.Services.Compare
         private static List<(int slideIdx, string name, string text)> ExtractItems(string path)
         {
             var items = new List<(int slideIdx, string name, string text)>();
-            try
+            // A file that cannot be opened as a package throws, so the caller sees the error.
+            using (var archive = ZipFile.OpenRead(path))
             {
-                using var archive = ZipFile.OpenRead(path);
                 // The prefix also takes any other entry under that path ending in ".xml"; sorting
                 // by file number matters because zip order is not slide order.
                 var slideEntries = archive.Entries
@@ -132,7 +133,6 @@ namespace InsightAiOffice.Core.Services.Compare
                     }
                 }
             }
-            catch { }
             return items;
         }
 

@@ -246,24 +246,21 @@ public class AiInterpreterService
 
     private List<BusinessRule> ParseBusinessRules(string response)
     {
-        // Any failure, whether malformed JSON, a wrong shape or a null result, becomes an empty
-        // list. Callers therefore cannot tell a failed parse from a reply that held no rules.
-        try { return JsonSerializer.Deserialize<List<BusinessRule>>(ExtractJson(response), JsonOpts) ?? new(); }
-        catch { return new(); }
+        // Malformed JSON or a wrong shape throws, so the caller can tell a failed parse from a
+        // reply that held no rules; a null result becomes an empty list.
+        return JsonSerializer.Deserialize<List<BusinessRule>>(ExtractJson(response), JsonOpts) ?? new();
     }
 
     private ProcessFlow ParseProcessFlow(string response)
     {
-        // A parse failure yields a default ProcessFlow instead of throwing.
-        try { return JsonSerializer.Deserialize<ProcessFlow>(ExtractJson(response), JsonOpts) ?? new(); }
-        catch { return new(); }
+        // A parse failure throws rather than passing for an empty flow.
+        return JsonSerializer.Deserialize<ProcessFlow>(ExtractJson(response), JsonOpts) ?? new();
     }
 
     private DataModelProposal ParseDataModel(string response)
     {
-        // A parse failure yields a default DataModelProposal instead of throwing.
-        try { return JsonSerializer.Deserialize<DataModelProposal>(ExtractJson(response), JsonOpts) ?? new(); }
-        catch { return new(); }
+        // A parse failure throws rather than passing for an empty proposal.
+        return JsonSerializer.Deserialize<DataModelProposal>(ExtractJson(response), JsonOpts) ?? new();
     }
 
     private static string ExtractJson(string response)

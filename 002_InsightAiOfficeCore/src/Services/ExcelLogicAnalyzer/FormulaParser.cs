@@ -33,7 +33,7 @@ public static partial class FormulaParser
             // Conditional
             ["IF"]    = FormulaCategory.Conditional, ["IFS"]   = FormulaCategory.Conditional,
             ["SWITCH"] = FormulaCategory.Conditional, ["AND"]  = FormulaCategory.Conditional,
-            ["OR"]    = FormulaCategory.Conditional, ["NOT"]   = FormulaCategory.Logical,
+            ["OR"]    = FormulaCategory.Conditional, ["NOT"]   = FormulaCategory.Conditional,
 
             // Text
             ["CONCATENATE"] = FormulaCategory.Text, ["CONCAT"] = FormulaCategory.Text,

@@ -189,9 +189,8 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
             var callMatches = CallRegex().Matches(body);
             foreach (Match m in callMatches)
             {
-                // Group 1 is set only for the "Call X" form; bare-word matches leave it empty and
-                // are skipped.
-                var name = m.Groups[1].Value;
+                // Group 1 holds the name of the "Call X" form, group 2 that of a bare call.
+                var name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
                 if (name.Length > 0 && !name.Equals(selfName, StringComparison.OrdinalIgnoreCase))
                     called.Add(name);
             }
@@ -246,8 +245,8 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
         }
 
         /// <summary>
-        /// Entries are regex patterns matched anywhere in the body, not whole words, so "Open.*For
-        /// Output" spans text, and a name such as "Skill" matches "Kill".
+        /// Entries are regex patterns matched as whole words, so "Open.*For Output" spans text, but
+        /// a name such as "Skill" does not match "Kill".
         /// </summary>
         private static readonly string[] HighRiskKeywords = { "Shell", "CreateObject", "WScript", "Kill", "Open.*For Output", "SendKeys", "PowerShell", "cmd.exe" };
         private static readonly string[] MediumRiskKeywords = { "FileSystemObject", "ADODB", "XMLHTTP", "WinHttp", "Environ", "Registry", "API" };
@@ -257,11 +256,11 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
         {
             // Tiers are checked from high to low, so the first tier with any hit decides the
             // level.
-            if (HighRiskKeywords.Any(k => Regex.IsMatch(body, k, RegexOptions.IgnoreCase)))
+            if (HighRiskKeywords.Any(k => Regex.IsMatch(body, $@"\b(?:{k})\b", RegexOptions.IgnoreCase)))
                 return RiskLevel.High;
-            if (MediumRiskKeywords.Any(k => Regex.IsMatch(body, k, RegexOptions.IgnoreCase)))
+            if (MediumRiskKeywords.Any(k => Regex.IsMatch(body, $@"\b(?:{k})\b", RegexOptions.IgnoreCase)))
                 return RiskLevel.Medium;
-            if (LowRiskKeywords.Any(k => Regex.IsMatch(body, k, RegexOptions.IgnoreCase)))
+            if (LowRiskKeywords.Any(k => Regex.IsMatch(body, $@"\b(?:{k})\b", RegexOptions.IgnoreCase)))
                 return RiskLevel.Low;
             return RiskLevel.None;
         }
@@ -288,12 +287,17 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
         private static partial Regex ProcedureRegex();
 
         /// <summary>
-        /// The second alternative captures into group 2, which is never read.
+        /// "Call X" fills group 1. A bare call is a statement that starts with a name other than a
+        /// VBA keyword, followed by its arguments or the end of the line; it fills group 2.
         /// </summary>
-        [GeneratedRegex(@"\bCall\s+(\w+)|(?<!\w)(\w+)\s*(?=\s+[^=]|\s*$)", RegexOptions.IgnoreCase)]
+        [GeneratedRegex(@"\bCall\s+(\w+)|^[ \t]*(?!(?:Call|Sub|Function|Property|End|Exit|Dim|ReDim|Set|Let|Const|If|Else|ElseIf|For|Next|Do|Loop|While|Wend|With|Select|Case|GoTo|On|Resume|Return|Private|Public|Static|Option|Attribute|Open|Close|Print|Stop)\b)([A-Za-z]\w*)[ \t]*(?=[ \t]+[^=\s]|\r?$)", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
         private static partial Regex CallRegex();
 
-        [GeneratedRegex(@"Range\(\s*""([^""]+)""\s*\)|Cells\(\s*(\d+)\s*,\s*(\d+)\s*\)|\[([A-Z]+\d+)\]", RegexOptions.IgnoreCase)]
+        /// <summary>
+        /// A trailing .Value, .Value2 or .Formula belongs to the match, so an assignment through it
+        /// is seen as a write.
+        /// </summary>
+        [GeneratedRegex(@"(?:Range\(\s*""([^""]+)""\s*\)|Cells\(\s*(\d+)\s*,\s*(\d+)\s*\)|\[([A-Z]+\d+)\])(?:\.(?:Value2?|Formula)\b)?", RegexOptions.IgnoreCase)]
         private static partial Regex RangeAccessRegex();
 
         [GeneratedRegex(@"CreateObject\(\s*""([^""]+)""\s*\)", RegexOptions.IgnoreCase)]

@@ -19,6 +19,9 @@ public class RiskDetector
     /// <summary>Error tokens that mean the formula is broken: #REF!, #DIV/0!, #N/A, #VALUE!, #NAME?, #NUM!, #NULL!.</summary>
     private static readonly Regex ErrorRegex = new(
         @"#(REF|DIV/0|N/A|VALUE|NAME\?|NUM|NULL)!?", RegexOptions.Compiled);
+    /// <summary>A workbook in brackets before a sheet name and "!": [Book.xlsx]Sheet1!, '[Book.xlsx]My Sheet'!, [1]Sheet1!.</summary>
+    private static readonly Regex ExternalRefRegex = new(
+        @"\[[^\[\]]+\][^\[\]!'""(),+\-*/&=<>^;:]*'?!", RegexOptions.Compiled);
     /// <summary>Volatile or dynamic-reference functions.</summary>
     private static readonly string[] VolatileFns = { "INDIRECT", "OFFSET", "RAND", "RANDBETWEEN", "NOW", "TODAY" };
 
@@ -50,9 +53,9 @@ public class RiskDetector
         }
 
         // Risk: references that point to a different workbook.
-        var external = entries.Where(e => e.RawFormula.Contains('[')).ToList();
-        // Any '[' in the formula counts as an external link, which is how a workbook name appears
-        // inside a reference.
+        var external = entries.Where(e => ExternalRefRegex.IsMatch(e.RawFormula)).ToList();
+        // A bracketed workbook name followed by a sheet counts as an external link; structured
+        // table references such as Table1[Amount] do not.
         if (external.Count > 0)
         {
             found.Add(new RiskFinding
