@@ -153,17 +153,11 @@ public sealed class CliProvider : IAiProvider
         // cmd.exe would read the text as part of its command line, so a batch CLI gets it in a
         // temporary file through --system-prompt-file instead.
         string? systemPromptFile = null;
-        if (!string.IsNullOrWhiteSpace(systemPrompt) && isBatch)
+        if (!string.IsNullOrWhiteSpace(systemPrompt))
         {
-            systemPromptFile = Path.GetTempFileName();
-            File.WriteAllText(systemPromptFile, systemPrompt, new UTF8Encoding(false));
-            args.Add("--system-prompt-file");
-            args.Add(systemPromptFile);
-        }
-        else if (!string.IsNullOrWhiteSpace(systemPrompt))
-        {
-            args.Add("--system-prompt");
-            args.Add(systemPrompt);
+            if (isBatch) File.WriteAllText(systemPromptFile = Path.GetTempFileName(), systemPrompt, new UTF8Encoding(false));
+            args.Add(isBatch ? "--system-prompt-file" : "--system-prompt");
+            args.Add(systemPromptFile ?? systemPrompt);
         }
 
         // 既知のモデル ID を CLI エイリアス（sonnet / opus / haiku）にマップ。

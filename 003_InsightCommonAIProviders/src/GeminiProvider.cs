@@ -368,8 +368,8 @@ public sealed class GeminiProvider : IAiProvider
 
     private static AiToolResponse ParseToolResponse(string responseBody)
     {
-        // Unlike ExtractText, this does not catch errors; a missing candidates, content or parts
-        // field throws.
+        // Unlike ExtractText, errors are not wrapped; a missing candidates, content or parts field
+        // throws as it is.
         using var doc = JsonDocument.Parse(responseBody);
         var root = doc.RootElement;
         var response = new AiToolResponse();
