@@ -1,7 +1,10 @@
 // Stand-in for the Anthropic Messages API (POST /v1/messages) and the Gemini generateContent API
 // (POST /v1beta/models/{model}:generateContent), listening on loopback only. Replies are computed
 // from the request: text that quotes the last user message, or, when tools are offered and the
-// last message is not a tool result, a call of the requested (or first) tool. A request it cannot
+// last message is not a tool result, a call of the requested (or first) tool. A system text that
+// asks for JSON output ("JSON 配列で出力", "JSON 形式で出力", "JSON のみを出力") is answered with an empty
+// JSON value of the kind its example opens with: [] where its first bracket is '[', {} where it
+// is '{' (the stand-in reads no workbook, so the value holds nothing). A request it cannot
 // read, or whose system, tools or tool_choice has the wrong type, gets a 400 in the API's own shape.
 // Start: dotnet run --project stubs/AiServer -- 8765   (then ANTHROPIC_BASE_URL=http://127.0.0.1:8765,
 // GEMINI_BASE_URL=http://127.0.0.1:8765/v1beta)
@@ -85,7 +88,17 @@ public static class AiServerHost
 
     /// <summary>The reply text both APIs give: the last user text quoted, with what came with it.</summary>
     private static string Reply(string model, string? system, int messageCount, string lastText)
-        => $"[{model}] You said: \"{lastText}\"" + (string.IsNullOrEmpty(system) ? "" : $" (system: {system})") + $" ({messageCount} messages)";
+        => JsonOnlyReply(system) ?? $"[{model}] You said: \"{lastText}\"" + (string.IsNullOrEmpty(system) ? "" : $" (system: {system})") + $" ({messageCount} messages)";
+
+    private static readonly string[] JsonRequests = ["JSON 配列で出力", "JSON 形式で出力", "JSON のみを出力"];
+
+    /// <summary>An empty JSON value of the example's kind when the system text asks for JSON, else null.</summary>
+    private static string? JsonOnlyReply(string? system)
+    {
+        if (system == null || !JsonRequests.Any(system.Contains)) return null;
+        var bracket = system.IndexOfAny(['[', '{']);
+        return bracket < 0 ? null : system[bracket] == '[' ? "[]" : "{}";
+    }
 
     private static (int, JsonNode) Anthropic(string? apiKey, JsonNode request)
     {
