@@ -1,4 +1,7 @@
 using System.IO;
+using System.IO.Compression;
+using System.Text;
+using System.Text.RegularExpressions;
 using Syncfusion.XlsIO;
 
 namespace InsightAiOffice.Core.Services;
@@ -41,7 +44,7 @@ public static class ExcelNormalizer
     {
         var entries = new Dictionary<string, byte[]>();
         using (var inFs = File.OpenRead(xlsxPath))
-        using (var inZip = new System.IO.Compression.ZipArchive(inFs, System.IO.Compression.ZipArchiveMode.Read))
+        using (var inZip = new ZipArchive(inFs, ZipArchiveMode.Read))
         {
             foreach (var e in inZip.Entries)
             {
@@ -58,7 +61,7 @@ public static class ExcelNormalizer
         {
             if (kv.StartsWith("xl/drawings/drawing") && kv.EndsWith(".xml"))
             {
-                var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
+                var content = Encoding.UTF8.GetString(entries[kv]);
                 if (!content.Contains("<xdr:twoCellAnchor") && !content.Contains("<xdr:oneCellAnchor"))
                 {
                     entries.Remove(kv);
@@ -72,41 +75,41 @@ public static class ExcelNormalizer
 
         // Remove drawing references from sheets + rels, only those that lead to a removed drawing
         bool TargetsRemoved(string rel) => removedDrawings.Contains(Path.GetFileName(
-            System.Text.RegularExpressions.Regex.Match(rel, "Target=\"([^\"]*)\"").Groups[1].Value));
+            Regex.Match(rel, "Target=\"([^\"]*)\"").Groups[1].Value));
         foreach (var kv in new List<string>(entries.Keys))
         {
             if (kv.StartsWith("xl/worksheets/sheet") && kv.EndsWith(".xml"))
             {
-                var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
+                var content = Encoding.UTF8.GetString(entries[kv]);
                 var rels = entries.TryGetValue($"xl/worksheets/_rels/{Path.GetFileName(kv)}.rels", out var relsBytes)
-                    ? System.Text.Encoding.UTF8.GetString(relsBytes) : "";
-                var removedIds = System.Text.RegularExpressions.Regex.Matches(rels, "<Relationship[^>]*/?>")
+                    ? Encoding.UTF8.GetString(relsBytes) : "";
+                var removedIds = Regex.Matches(rels, "<Relationship[^>]*/?>")
                     .Where(r => TargetsRemoved(r.Value))
-                    .Select(r => System.Text.RegularExpressions.Regex.Match(r.Value, "\\bId=\"([^\"]*)\"").Groups[1].Value)
+                    .Select(r => Regex.Match(r.Value, "\\bId=\"([^\"]*)\"").Groups[1].Value)
                     .ToHashSet();
-                var modified = System.Text.RegularExpressions.Regex.Replace(content, "<drawing\\s+r:id=\"([^\"]*)\"\\s*/>",
+                var modified = Regex.Replace(content, "<drawing\\s+r:id=\"([^\"]*)\"\\s*/>",
                     m => removedIds.Contains(m.Groups[1].Value) ? "" : m.Value);
-                if (modified != content) entries[kv] = System.Text.Encoding.UTF8.GetBytes(modified);
+                if (modified != content) entries[kv] = Encoding.UTF8.GetBytes(modified);
             }
         }
         foreach (var kv in new List<string>(entries.Keys))
         {
             if (kv.StartsWith("xl/worksheets/_rels/") && kv.EndsWith(".rels"))
             {
-                var content = System.Text.Encoding.UTF8.GetString(entries[kv]);
-                var modified = System.Text.RegularExpressions.Regex.Replace(
+                var content = Encoding.UTF8.GetString(entries[kv]);
+                var modified = Regex.Replace(
                     content, "<Relationship[^>]*Target=\"[^\"]*drawing\\d+\\.xml\"[^>]*/?>", m => TargetsRemoved(m.Value) ? "" : m.Value);
-                if (modified != content) entries[kv] = System.Text.Encoding.UTF8.GetBytes(modified);
+                if (modified != content) entries[kv] = Encoding.UTF8.GetBytes(modified);
             }
         }
 
         // Rewrite ZIP
         File.Delete(xlsxPath);
         using var outFs = File.Create(xlsxPath);
-        using var outZip = new System.IO.Compression.ZipArchive(outFs, System.IO.Compression.ZipArchiveMode.Create);
+        using var outZip = new ZipArchive(outFs, ZipArchiveMode.Create);
         foreach (var (path, content) in entries)
         {
-            var entry = outZip.CreateEntry(path, System.IO.Compression.CompressionLevel.Fastest);
+            var entry = outZip.CreateEntry(path, CompressionLevel.Fastest);
             using var es = entry.Open();
             es.Write(content, 0, content.Length);
         }

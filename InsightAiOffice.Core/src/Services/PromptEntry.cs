@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace InsightAiOffice.Core.Services;
 
 public record PromptEntry(string Id, string Title, string Content, string Category, DateTime CreatedAt);

@@ -1,5 +1,3 @@
-using InsightAiOffice.Core.Services.Compare;
-
 namespace InsightAiOffice.Core.Services.Compare;
 
 /// <summary>

@@ -47,12 +47,12 @@ public class BusinessRuleExtractor
             var (name, cond, action) = Describe(rep, isEnglish);
             // The first non-empty cleaned row header in the group is used, not just the header of
             // the representative entry.
-            var rep0 = g.Select(e => Clean(e.RowHeader)).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "";
-            string ch = Clean(rep.ColHeader);
-            string dispName = string.IsNullOrEmpty(rep0) ? name : (isEnglish ? $"{rep0} ({name})" : $"{rep0}（{name}）");
+            var rowHeader = g.Select(e => Clean(e.RowHeader)).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "";
+            string colHeader = Clean(rep.ColHeader);
+            string dispName = string.IsNullOrEmpty(rowHeader) ? name : (isEnglish ? $"{rowHeader} ({name})" : $"{rowHeader}（{name}）");
             // The column header replaces the condition only when Describe found none, so a parsed
             // IF condition is never overwritten.
-            if (!string.IsNullOrEmpty(ch) && cond == NoCondition(isEnglish)) cond = isEnglish ? $"For \"{ch}\"" : $"「{ch}」について";
+            if (!string.IsNullOrEmpty(colHeader) && cond == NoCondition(isEnglish)) cond = isEnglish ? $"For \"{colHeader}\"" : $"「{colHeader}」について";
 
             var sheets = g.Select(e => e.Location.SheetName).Where(s => !string.IsNullOrEmpty(s)).Distinct().Take(3).ToList();
             string loc = sheets.Count > 0

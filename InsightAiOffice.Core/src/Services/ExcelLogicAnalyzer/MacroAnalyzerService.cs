@@ -63,7 +63,7 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
             // Splitting on '\n' alone leaves '\r' at the end of each line; an empty module still
             // counts as one line.
             var lines = code.Split('\n');
-            var macroModule = new MacroModule
+            return new MacroModule
             {
                 ModuleName = module.Name,
                 Type = ClassifyModuleType(module),
@@ -72,7 +72,6 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
                 References = ExtractReferences(code),
                 Procedures = ExtractProcedures(code, module.Name)
             };
-            return macroModule;
         }
 
         private MacroModuleType ClassifyModuleType(Syncfusion.Office.IVbaModule module)
@@ -95,10 +94,8 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
         private List<MacroProcedure> ExtractProcedures(string code, string moduleName)
         {
             var procedures = new List<MacroProcedure>();
-            var subPattern = ProcedureRegex();
-            var matches = subPattern.Matches(code);
 
-            foreach (Match match in matches)
+            foreach (Match match in ProcedureRegex().Matches(code))
             {
                 var declType = match.Groups["type"].Value;
                 var name = match.Groups["name"].Value;
@@ -186,8 +183,7 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
         private List<string> ExtractCalledProcedures(string body, string selfName)
         {
             var called = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var callMatches = CallRegex().Matches(body);
-            foreach (Match m in callMatches)
+            foreach (Match m in CallRegex().Matches(body))
             {
                 // Group 1 holds the name of the "Call X" form, group 2 that of a bare call.
                 var name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
@@ -200,8 +196,7 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
         private void ExtractCellAccess(string body, MacroProcedure proc)
         {
             // Read patterns
-            var readMatches = RangeAccessRegex().Matches(body);
-            foreach (Match m in readMatches)
+            foreach (Match m in RangeAccessRegex().Matches(body))
             {
                 // Range("A1") fills group 1, [A1] group 4, and Cells(row, col) groups 2 and 3, which
                 // are turned into an A1 address: Cells(2, 3) gives "C2".
@@ -211,12 +206,10 @@ namespace InsightAiOffice.Core.Services.ExcelLogicAnalyzer
 
                 // Determine if it's a write (assignment target) or read
                 // Simple heuristic: if the reference is followed by =, it's a write
-                var lineStart = m.Index;
-                // Despite its name, this holds all text after the match to the end of the body,
-                // not just the rest of the line, so only what directly follows the reference
-                // decides write or read.
-                var prefix = body.Substring(lineStart + m.Length);
-                if (prefix.TrimStart().StartsWith("=") && !prefix.TrimStart().StartsWith("=="))
+                // This holds all text after the match to the end of the body, not just the rest of
+                // the line, so only what directly follows the reference decides write or read.
+                var following = body.Substring(m.Index + m.Length);
+                if (following.TrimStart().StartsWith("=") && !following.TrimStart().StartsWith("=="))
                     proc.CellsWritten.Add(cellRef);
                 else
                     proc.CellsRead.Add(cellRef);

@@ -153,7 +153,7 @@ public class SheetClassifierService
             var range = ws.UsedRange;
             if (range == null) return;
 
-            var styles = new System.Collections.Generic.HashSet<string>();
+            var styles = new HashSet<string>();
             int lockedCount = 0;
 
             // Only the first 200 rows are sampled, so UniqueStyleCount and ProtectedCellCount are
@@ -206,7 +206,7 @@ public class SheetClassifierService
                 var range = worksheet.UsedRange;
                 if (range == null) continue;
 
-                var referencedSheetsOfThis = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var referencedSheetsOfThis = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // Only formulas in the first 500 rows are inspected for references.
                 int scanMaxRow = Math.Min(range.Row + 499, range.LastRow);
 
