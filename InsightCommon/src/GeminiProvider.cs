@@ -125,10 +125,7 @@ public sealed class GeminiProvider : IAiProvider
             {
                 foreach (var item in contentList)
                 {
-                    var obj = item is IDictionary<string, object> di
-                        ? di
-                        : null;
-                    if (obj is null) continue;
+                    if (item is not IDictionary<string, object> obj) continue;
                     if (obj.TryGetValue("type", out var tObj) && tObj as string == "tool_use")
                     {
                         var id = obj.TryGetValue("id", out var idO) ? idO?.ToString() : null;
@@ -186,10 +183,7 @@ public sealed class GeminiProvider : IAiProvider
                     var parts = new List<object>();
                     foreach (var item in contentList)
                     {
-                        var itemObj = item is IDictionary<string, object> di
-                            ? di
-                            : null;
-                        if (itemObj is null) continue;
+                        if (item is not IDictionary<string, object> itemObj) continue;
 
                         var itemType = itemObj.TryGetValue("type", out var tObj) ? tObj as string : null;
                         if (itemType == "text" &&
@@ -378,10 +372,10 @@ public sealed class GeminiProvider : IAiProvider
         // usage. Missing fields leave the counts at zero.
         if (root.TryGetProperty("usageMetadata", out var usage))
         {
-            if (usage.TryGetProperty("promptTokenCount", out var pt))
-                response.InputTokens = pt.GetInt32();
-            if (usage.TryGetProperty("candidatesTokenCount", out var ct2))
-                response.OutputTokens = ct2.GetInt32();
+            if (usage.TryGetProperty("promptTokenCount", out var promptTokens))
+                response.InputTokens = promptTokens.GetInt32();
+            if (usage.TryGetProperty("candidatesTokenCount", out var candidatesTokens))
+                response.OutputTokens = candidatesTokens.GetInt32();
         }
 
         var candidates = root.GetProperty("candidates");
