@@ -39,7 +39,7 @@ public class ClipItem : INotifyPropertyChanged
     }
     [JsonIgnore] public string PinGlyph => Pinned ? "\uE735" : "\uE734";
 
-    private string Clip() { string f = (Text ?? "").Replace("\r", " ").Replace("\n", " ").Trim(); return f; }
+    private string Clip() => (Text ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
     public event PropertyChangedEventHandler PropertyChanged;
     private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using InsightAiOffice.App.Helpers;
 
 namespace InsightAiOffice.App.Models;
 
@@ -47,10 +48,10 @@ public partial class CompareItem : ObservableObject
         {
             return Status switch
             {
-                CompareStatus.Same => "━ " + InsightAiOffice.App.Helpers.LanguageManager.Get("Compare_StatusSame"),
-                CompareStatus.Modified => "✎ " + InsightAiOffice.App.Helpers.LanguageManager.Get("Compare_StatusModified"),
-                CompareStatus.OnlyInLeft => "➖ " + InsightAiOffice.App.Helpers.LanguageManager.Get("Compare_StatusOnlyInLeft"),
-                CompareStatus.OnlyInRight => "➕ " + InsightAiOffice.App.Helpers.LanguageManager.Get("Compare_StatusOnlyInRight"),
+                CompareStatus.Same => "━ " + LanguageManager.Get("Compare_StatusSame"),
+                CompareStatus.Modified => "✎ " + LanguageManager.Get("Compare_StatusModified"),
+                CompareStatus.OnlyInLeft => "➖ " + LanguageManager.Get("Compare_StatusOnlyInLeft"),
+                CompareStatus.OnlyInRight => "➕ " + LanguageManager.Get("Compare_StatusOnlyInRight"),
                 _ => ""
             };
         }

@@ -65,9 +65,8 @@ namespace InsightAiOffice.App.Services
             using var stream = ms.AsRandomAccessStream();
 
             var decoder = await BitmapDecoder.CreateAsync(stream);
-            var sb = await decoder.GetSoftwareBitmapAsync();
             // Bgra8/Premultiplied の SoftwareBitmap に変換して認識する
-            using var src = sb;
+            using var src = await decoder.GetSoftwareBitmapAsync();
             // The decoded pixel format depends on the PNG, so it is converted to one fixed format
             // before recognition.
             using var bitmap = SoftwareBitmap.Convert(src, BitmapPixelFormat.Bgra8,

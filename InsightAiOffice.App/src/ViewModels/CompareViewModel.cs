@@ -43,8 +43,8 @@ public partial class CompareViewModel : ObservableObject
         get
         {
             int total = CompareItems.Count;
-            int changes = System.Linq.Enumerable.Count(CompareItems, i => i.Status != CompareStatus.Same);
-            int selected = System.Linq.Enumerable.Count(CompareItems, i => i.IsSelected);
+            int changes = CompareItems.Count(i => i.Status != CompareStatus.Same);
+            int selected = CompareItems.Count(i => i.IsSelected);
             return LanguageManager.Format("Compare_SummaryFormat", total, changes, selected);
         }
     }
@@ -100,7 +100,7 @@ public partial class CompareViewModel : ObservableObject
     /// 差分リスト（CompareChange）から CompareItem コレクションを構築。
     /// 形式非依存。変更のある行は初期状態で選択済みにする。
     /// </summary>
-    private void BuildCompareItems(System.Collections.Generic.List<CompareChange> changes)
+    private void BuildCompareItems(List<CompareChange> changes)
     {
         CompareItems.Clear();
         foreach (var ch in changes)
@@ -142,8 +142,8 @@ public partial class CompareViewModel : ObservableObject
     private void BuildChangeStory()
     {
         ChangeStoryRows.Clear();
-        var norm = CompareItems.Where(i => i.Status != CompareStatus.Same).ToList();
-        if (norm.Count == 0)
+        var changed = CompareItems.Where(i => i.Status != CompareStatus.Same).ToList();
+        if (changed.Count == 0)
         {
             ChangeStoryHeadline = "";
             HasChangeStory = false;
@@ -151,11 +151,11 @@ public partial class CompareViewModel : ObservableObject
         }
         bool en = LanguageManager.CurrentLanguage == "en";
         // Any language other than "en" falls back to the Japanese text.
-        string T(string ja, string esText) => en ? esText : ja;
+        string T(string ja, string enText) => en ? enText : ja;
         string sep = T("・", ", ");
 
         // シート／スライド別に集計（Category ごと）
-        var groups = norm.GroupBy(i => string.IsNullOrWhiteSpace(i.Category) ? T("（その他）", "(Other)") : i.Category)
+        var groups = changed.GroupBy(i => string.IsNullOrWhiteSpace(i.Category) ? T("（その他）", "(Other)") : i.Category)
             .Select(g =>
             {
                 int mod = g.Count(i => i.Status == CompareStatus.Modified);
@@ -193,7 +193,7 @@ public partial class CompareViewModel : ObservableObject
                             break;
                     }
                 }
-                // Total equals mod + add + del, because norm has already dropped Same items.
+                // Total equals mod + add + del, because the changed list has already dropped Same items.
                 // Groups are then ordered by Total, largest first.
                 return new
                 {
@@ -211,7 +211,7 @@ public partial class CompareViewModel : ObservableObject
 
         foreach (var g in groups)
         {
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             if (g.mod > 0) parts.Add(T($"変更{g.mod}", $"{g.mod} changed"));
             if (g.add > 0) parts.Add(T($"追加{g.add}", $"{g.add} added"));
             if (g.del > 0) parts.Add(T($"削除{g.del}", $"{g.del} deleted"));
@@ -230,11 +230,11 @@ public partial class CompareViewModel : ObservableObject
         int sheets = groups.Count;
         // If any changed item's Category starts with "Slide", the headline counts slides;
         // otherwise it counts sheets.
-        string rangeUnit = norm.Any(i => i.Category.StartsWith("Slide", StringComparison.OrdinalIgnoreCase)) ? T("スライド", "slides") : T("シート", "sheets");
+        string rangeUnit = changed.Any(i => i.Category.StartsWith("Slide", StringComparison.OrdinalIgnoreCase)) ? T("スライド", "slides") : T("シート", "sheets");
         // With one group or none, the "across N sheets" clause is left out.
         ChangeStoryHeadline = sheets <= 1
-            ? T($"前回からの変更：全 {norm.Count} 件", $"Changes since last version: {norm.Count} total")
-            : T($"前回からの変更：全 {norm.Count} 件 ・ {sheets} {rangeUnit}にまたがります", $"Changes since last version: {norm.Count} total, across {sheets} {rangeUnit}");
+            ? T($"前回からの変更：全 {changed.Count} 件", $"Changes since last version: {changed.Count} total")
+            : T($"前回からの変更：全 {changed.Count} 件 ・ {sheets} {rangeUnit}にまたがります", $"Changes since last version: {changed.Count} total, across {sheets} {rangeUnit}");
         HasChangeStory = true;
     }
 
@@ -248,7 +248,7 @@ public partial class CompareViewModel : ObservableObject
         // -300, "-1,234.5" gives -1234.5. A string with two dots, such as "1.2.3", fails to parse
         // and returns false.
         bool neg = s.Contains('▲') || s.Contains('△') || (s.Contains('(') && s.Contains(')')) || s.TrimStart().StartsWith('-');
-        string digits = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s, c => char.IsDigit(c) || c == '.')));
+        string digits = new string(s.Where(c => char.IsDigit(c) || c == '.').ToArray());
         if (digits.Length == 0 || !double.TryParse(digits, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v)) return false;
         if (neg) v = -Math.Abs(v);
         return true;

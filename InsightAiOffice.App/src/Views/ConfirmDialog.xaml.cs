@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using InsightAiOffice.App.Helpers;
 
 namespace InsightAiOffice.App.Views
 {
@@ -21,7 +22,7 @@ namespace InsightAiOffice.App.Views
             OkButton.Content = okText;
             OkButton.IsDefault = okIsDefault;
             CancelButton.IsDefault = !okIsDefault;
-            CancelButton.Content = InsightAiOffice.App.Helpers.LanguageManager.CurrentLanguage == "en" ? "Cancel" : "キャンセル";
+            CancelButton.Content = LanguageManager.CurrentLanguage == "en" ? "Cancel" : "キャンセル";
             MouseLeftButtonDown += (_, e) =>
             {
                 if (e.ButtonState == MouseButtonState.Pressed) DragMove();

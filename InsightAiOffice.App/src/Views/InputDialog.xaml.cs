@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using InsightAiOffice.App.Helpers;
 
 namespace InsightAiOffice.App.Views
 {
@@ -19,7 +20,7 @@ namespace InsightAiOffice.App.Views
             if (!string.IsNullOrEmpty(headerGlyph)) HeaderIcon.Text = headerGlyph;
             InputBox.Text = defaultValue;
             // Any language other than "en" shows the Japanese label.
-            CancelButton.Content = InsightAiOffice.App.Helpers.LanguageManager.CurrentLanguage == "en" ? "Cancel" : "キャンセル";
+            CancelButton.Content = LanguageManager.CurrentLanguage == "en" ? "Cancel" : "キャンセル";
 
             Loaded += (_, _) =>
             {

@@ -188,7 +188,7 @@ namespace InsightAiOffice.App.Views
                 // ピン以外の古い順から100件以内に抑える
                 foreach (var dead in _clips.Where(c => !c.Pinned)
                                            .OrderByDescending(c => c.CreatedAt)
-                                           .Skip(100).ToList())
+                                           .Skip(ClipHistoryService.RecentCap).ToList())
                     _clips.Remove(dead);
             }
             // The view does not re-sort when a property of an existing item changes, so a refresh
@@ -472,12 +472,12 @@ namespace InsightAiOffice.App.Views
 
         private void RenameFolder(MemoNode node)
         {
-            var neu = InputDialog.Show(Window.GetWindow(this), Tr("名前を変更", "Rename"), Tr("新しいフォルダ名", "New folder name"),
+            var newName = InputDialog.Show(Window.GetWindow(this), Tr("名前を変更", "Rename"), Tr("新しいフォルダ名", "New folder name"),
                                        node.Name, "\uE8F4");
-            if (string.IsNullOrWhiteSpace(neu)) return;
+            if (string.IsNullOrWhiteSpace(newName)) return;
             // Pending edits are written to the old path before the folder is renamed.
             SaveCurrent();
-            var renamed = _service.RenameFolder(node.FullPath, neu!);
+            var renamed = _service.RenameFolder(node.FullPath, newName!);
             RefreshTree(null);
             FollowCurrent(node.FullPath, renamed);
         }
