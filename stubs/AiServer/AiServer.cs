@@ -86,7 +86,10 @@ public static class AiServerHost
     /// <summary>A rough count: one token per four characters.</summary>
     private static int Tokens(string text) => Math.Max(1, (text.Length + 3) / 4);
 
-    /// <summary>The reply text both APIs give: the last user text quoted, with what came with it.</summary>
+    /// <summary>
+    /// The reply text both APIs give: the last user text quoted, with what came with it, or an empty
+    /// JSON value where the system text asks for JSON.
+    /// </summary>
     private static string Reply(string model, string? system, int messageCount, string lastText)
         => JsonOnlyReply(system) ?? $"[{model}] You said: \"{lastText}\"" + (string.IsNullOrEmpty(system) ? "" : $" (system: {system})") + $" ({messageCount} messages)";
 
